@@ -1,0 +1,5 @@
+namespace RallaBex.Droid {
+	internal interface IFragmentVisible {
+		void BecameVisible();
+	}
+}
