@@ -9,25 +9,20 @@ using Android.Support.V4.View;
 using Android.Support.V4.App;
 using Android.Support.V7.App;
 using Android.OS;
-using Android.Provider;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using RallaBex.Helpers;
-using static Android.Support.V4.App.ActivityCompat;
 using ZXing;
 using System.ComponentModel;
 using Android.Graphics;
 using ZXing.Mobile;
-using ZXing.Net.Mobile.Android;
 using Android.Preferences;
 using ZXing.Common;
-using Android.Media;
 using RallaBex.Droid.Helpers;
+using RallaBex.Droid.Activities;
 using Nethereum.Signer;
 using Nethereum.Hex.HexConvertors.Extensions;
-using Android.Graphics.Drawables;
-using Android.Renderscripts;
 using SkiaSharp;
 
 namespace RallaBex.Droid
@@ -301,7 +296,7 @@ namespace RallaBex.Droid
             list = view.FindViewById<ListView>(Resource.Id.transactions_list);
             list.ItemClick += (sender, e) =>
             {
-                var command = new Command(() =>
+                var command = new Xamarin.Forms.Command(() =>
                 {
                     // Hashes are stored without the prefix, so "0x" is put back here; txs is null
                     // until the first load completes.
@@ -323,7 +318,7 @@ namespace RallaBex.Droid
                 wally = "0x" + wally;
             }
 
-            var gettran = await WebApi.EtherscanTalnetraTransactions(wally);
+            var gettran = await FetchTransactions(wally);
 
             var res = gettran;
             if (res != null && res.Count > 0)
@@ -359,7 +354,7 @@ namespace RallaBex.Droid
                             // is expected in lowercase; any other match counts as received.
                             var str = ((string)item["from"]) == wally.ToLower() ? "TO " + (string)item["to"] : "FROM " + (string)item["from"];
                             list1.Add(new Tuple<string, string>(
-                                (str.StartsWith("TO") ? "SENT" : "RECEIVED") + " " + val + " xKN" + " @ " + String.Format("{0:MM/dd/yyyy}", dt),
+                                (str.StartsWith("TO") ? "SENT" : "RECEIVED") + " " + val + Unit + " @ " + String.Format("{0:MM/dd/yyyy}", dt),
                                 str
                                 ));
                         }
@@ -385,6 +380,9 @@ namespace RallaBex.Droid
 
 
         }
+        protected virtual string Unit => " xKN";
+        protected virtual System.Threading.Tasks.Task<System.Json.JsonValue> FetchTransactions(string wally) => WebApi.EtherscanTalnetraTransactions(wally);
+
         void Bworker_GetOnChainCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
 

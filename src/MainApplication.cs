@@ -9,7 +9,6 @@ using Android.Support.Design.Widget;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using RallaBex.Droid.Helpers;
-using static Android.Provider.Telephony;
 using Firebase.Iid;
 using RallaBex.Helpers;
 using Android.Preferences;

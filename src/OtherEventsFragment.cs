@@ -114,7 +114,7 @@ namespace RallaBex.Droid
         /// </summary>
         private async void Bworker_GetEvents(object sender, DoWorkEventArgs e)
         {
-            var results_j = await Helpers.WebApi.TalnetraGetNotifications(tok);
+            var results_j = await RallaBex.Helpers.WebApi.TalnetraGetNotifications(tok);
             var results = results_j;
 
             if ((results != null) && (results.Count > 0))

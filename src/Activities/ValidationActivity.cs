@@ -24,8 +24,6 @@ using Android.Graphics;
 using Microsoft.AppCenter.Crashes;
 using Plugin.Clipboard;
 using RallaBex.Droid.Activities;
-using Android.Net.Wifi;
-using Microsoft.AppCenter.Analytics;
 
 namespace RallaBex.Droid.Activities
 {

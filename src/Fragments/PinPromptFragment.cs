@@ -7,9 +7,9 @@ using Android.Support.V4.App;
 using Android.Views;
 using Android.Widget;
 using RallaBex.Droid.Helpers;
+using RallaBex.Droid.Activities;
 using RallaBex.Helpers;
 using System.Json;
-using PCLCrypto;
 using Android.Preferences;
 
 namespace RallaBex.Droid.Fragments {

@@ -7,9 +7,7 @@ using Android.Views;
 using Android.Widget;
 using Passcode.Google;
 using Plugin.PushNotification;
-using PCLCrypto;
 using RallaBex.Helpers;
-using Android.Bluetooth;
 using System.Text;
 using System.Threading.Tasks;
 using Android.Graphics;
@@ -19,15 +17,14 @@ using Java.Lang;
 using Android.Preferences;
 using System.Json;
 using ZXing.Common;
-using Android.Gms.Vision.Texts;
 using Android.Widget;
 using ZXing;
 using Microcharts.Droid;
 using System.Numerics;
 using Plugin.Share;
 using Plugin.CurrentActivity;
+using RallaBex.Droid.Activities;
 using ZXing.Mobile;
-using Plugin.Share.Abstractions;
 using RallaBex.Helpers;
 
 namespace RallaBex.Droid.Helpers {
@@ -255,7 +252,7 @@ namespace RallaBex.Droid.Helpers {
 				}
 			} else startMainActivity(caller);
 		}
-		private static void ShowOverlay(string txt, bool fin = false) {
+		internal static void ShowOverlay(string txt, bool fin = false) {
 			View overlay = OverlayMaker.Make(Android.App.Application.Context);
 			OverlayMaker.SetButtonTitles(overlay, "OK", "Cancel Transfer");
 			OverlayMaker.HideSecondButton(overlay);

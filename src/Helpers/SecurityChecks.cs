@@ -1,6 +1,5 @@
 using System;
 using Android.OS;
-using Android.Gms.Vision.Texts;
 using Android.App;
 using Android.Widget;
 using ZXing;

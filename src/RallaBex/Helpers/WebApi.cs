@@ -98,7 +98,7 @@ namespace RallaBex.Helpers
                 Web3 w3 = new Web3(localnode);
                 talnetra = new Nethereum.Contracts.Contract(new Nethereum.RPC.EthApiService(w3.Client), talnetra_abi, talnetra_address);
                 // this can adversely affect the mobile interface, hanging for a while if the eth/talnetra connection is down, brief stutter if it is slow.
-                Nethereum.JsonRpc.Client.ClientBase.ConnectionTimeout = 12000;
+                Nethereum.JsonRpc.Client.ClientBase.ConnectionTimeout = TimeSpan.FromMilliseconds(12000);
                 talnetra_service = new StandardTokenService(w3, talnetra_address);
             }
             catch (Exception)
@@ -285,7 +285,7 @@ namespace RallaBex.Helpers
                 // the claim is estimated from the coinbase: fetch it from the node when none was configured.
                 if (coinbase.Length < 40)
                 {
-                    Nethereum.RPC.Infrastructure.GenericRpcRequestResponseHandlerNoParam<string> coinb = w3.Eth.CoinBase;
+                    Nethereum.RPC.Eth.IEthCoinBase coinb = w3.Eth.CoinBase;
                     String cbb = await coinb.SendRequestAsync();
                     coinbase = cbb;
                 }
