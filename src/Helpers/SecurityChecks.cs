@@ -10,7 +10,6 @@ using Nethereum.ABI;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Crypto.Signers;
-using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Nethereum.Hex.HexTypes;
 using Nethereum.RPC.Eth.DTOs;
