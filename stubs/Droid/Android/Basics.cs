@@ -4,7 +4,6 @@
 using System;
 using System.IO;
 using Android.App;
-using Android.Content.PM;
 
 namespace Android.Runtime {
 	public enum JniHandleOwnership { DoNotTransfer = 0, TransferLocalRef = 1, TransferGlobalRef = 2 }

@@ -207,7 +207,7 @@ namespace Android.Views {
 				view = two;
 			} else {
 				string name = Host.NameOf("Layout", resource) ?? throw new Resources.NotFoundException("Resource ID #0x" + resource.ToString("x"));
-				view = Build(XDocument.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Resources", "layout", name + ".xml")).Root);
+				view = Build(XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Resources", "layout", name + ".xml")).Root);
 			}
 			if(root == null || !attachToRoot) return view;
 			root.AddView(view);

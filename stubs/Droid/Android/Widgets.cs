@@ -164,9 +164,9 @@ namespace Android.Widget {
 		}
 
 		public void SetImageBitmap(Bitmap bm) {
-			string dir = System.IO.Path.Combine(Host.DataDir, "images");
+			string dir = Path.Combine(Host.DataDir, "images");
 			Directory.CreateDirectory(dir);
-			string file = System.IO.Path.Combine(dir, "image" + Interlocked.Increment(ref saved) + ".png");
+			string file = Path.Combine(dir, "image" + Interlocked.Increment(ref saved) + ".png");
 			File.WriteAllBytes(file, bm.Png);
 			path = file;
 		}
