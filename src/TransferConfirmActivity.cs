@@ -183,22 +183,21 @@ namespace RallaBex.Droid
 					var tran_id = "";
 					if (resp_trans != null && resp_trans.Count > 0) {
 						// A transaction id is taken only from a status "0" reply. An empty id
-						// stops the flow before any funds move.
+						// stops a chain transfer before any funds move.
 						var status = ((object)resp_trans ["status"]).ToString().Trim('"');
 						if (status != null && status == "0") {
 							tran_id = ((object)resp_trans ["tran_id"]).ToString().Trim('"');
 						}
 					}
 
-					if (tran_id == "") {
+					if (tran_id == "" && ((MainApplication)(this.Application)).transfer_type != "talnetra") {
 						UpdateLoadingOverlay (loading_view, "Unexpected error while processing your request. Please check your internet connection and retry.");
 						return;
 					}
             
 					if (((MainApplication)(this.Application)).transfer_type == "talnetra") {
-						// For talnetra transfers the save reply is already the final result. Only
-						// status "0" can reach this point, since any other status leaves the id
-						// empty and returns earlier, so the other cases here never run.
+						// For talnetra transfers the save reply is already the final result, with
+						// its status telling success, a wrong recipient or too little balance.
 						var stat = ((object)resp_trans ["status"]).ToString().Trim('"');
 						if (stat != null) {
 							switch (stat) {
