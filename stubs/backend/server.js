@@ -257,7 +257,7 @@ const withUser = {
       .reverse().map((t) => {
         const dir = t.type === 'request' ? 'request' : (t.uid === u.uid ? 'sent' : 'received');
         const other = dir === 'received' ? users.find((x) => x.uid === t.uid).email : t.to;
-        return [dir, t.amount, other, t.date, t.status, t.type, t.hash];
+        return [dir, t.amount, other, t.date, t.status, t.type, (t.hash || '').replace(/^0x/, '')]; // hashes as the app saves them, without 0x
       });
     return { status: '0', trans: rows };
   },
