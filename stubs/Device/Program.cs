@@ -36,6 +36,7 @@ static class Program {
 			}
 		}
 		Host.DataDir = Path.GetFullPath(Host.DataDir);
+		Console.SetOut(new AppConsole());
 		Directory.CreateDirectory(Host.DataDir);
 		AppDomain.CurrentDomain.UnhandledException += (s, e) => Host.Crash((Exception)e.ExceptionObject);
 		app = Assembly.Load(AppAssembly);
@@ -200,5 +201,19 @@ static class Program {
 		Host.Post(() => { screen = Screen(); done.Set(); });
 		TimeSpan left = end - DateTime.UtcNow;
 		return done.Wait(left > TimeSpan.Zero ? left : TimeSpan.Zero) ? screen : "";
+	}
+}
+
+// The app's own console lines (its requests and responses) are printed lines too, so `wait` sees them.
+sealed class AppConsole : TextWriter {
+	readonly StringBuilder line = new StringBuilder();
+
+	public override Encoding Encoding => Encoding.UTF8;
+
+	public override void Write(char value) {
+		if(value == '\n') {
+			Host.Print(line.ToString());
+			line.Clear();
+		} else if(value != '\r') line.Append(value);
 	}
 }

@@ -27,6 +27,7 @@ namespace Android.App {
 
 		static readonly object output = new object();
 		static readonly List<string> lines = new List<string>();
+		static readonly TextWriter stdout = Console.Out;
 
 		internal static int LineCount {
 			get { lock(output) return lines.Count; }
@@ -40,8 +41,8 @@ namespace Android.App {
 			line = line.Replace("\r", "").Replace("\n", "\\n");
 			lock(output) {
 				lines.Add(line);
-				Console.Out.WriteLine(line);
-				Console.Out.Flush();
+				stdout.WriteLine(line);
+				stdout.Flush();
 			}
 		}
 
