@@ -60,10 +60,11 @@ namespace RallaBex.Tests
 		// The token's owner (the node's first account) sends xKN: transfer(to, value) by hand-made call data.
 		public void SendTokens(string to, string value_hex) {
 			string owner = Rpc("eth_accounts")[0].GetString();
-			string token = Api("talnetra_get_settings.php?hass=%3Cadmin-hash%3E").GetProperty("settings").GetProperty("talnetra_contract").GetString();
 			string data = "0xa9059cbb" + to.Substring(2).PadLeft(64, '0') + value_hex.PadLeft(64, '0');
-			Rpc("eth_sendTransaction", new Dictionary<string, string> { ["from"] = owner, ["to"] = token, ["data"] = data });
+			Rpc("eth_sendTransaction", new Dictionary<string, string> { ["from"] = owner, ["to"] = TokenContract, ["data"] = data });
 		}
+
+		public string TokenContract => Api("talnetra_get_settings.php?hass=%3Cadmin-hash%3E").GetProperty("settings").GetProperty("talnetra_contract").GetString();
 
 		public string Get(string url) => http.GetStringAsync(url).Result;
 

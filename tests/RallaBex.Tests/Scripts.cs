@@ -15,11 +15,13 @@ namespace RallaBex.Tests
 			"pin 5678\nwait again\npin 5678\nwait WalletSetupActivity resumed\ntype wpwd Secret#123\ntype wpwd2 Secret#123\ncheck agree_box\ntap go_back\n" +
 			"wait ValidationActivity resumed\nwait Ether=\nscreen\nwait addr_address\n";
 
-		public const string BobDevice = "DeviceId=490154203237518";
+		public const string AliceDevice = "DeviceId=111222333444555", BobDevice = "DeviceId=490154203237518";
 
-		// A token of bob's own, as the web site would get it, from the device's IMEI.
-		public static string BobToken(Backend backend) =>
-			backend.Api("talnetra_login.php?email=bob@example.com&pass=Bob%232024&pid=490154203237518").GetProperty("token").GetString();
+		// A token of the user's own, as the web site gets it; pid is the device the user logs in from.
+		public static string Token(Backend backend, string email, string password, string pid) =>
+			backend.Api("talnetra_login.php?email=" + email + "&pass=" + password.Replace("#", "%23") + "&pid=" + pid).GetProperty("token").GetString();
+
+		public static string BobToken(Backend backend) => Token(backend, "bob@example.com", "Bob#2024", "490154203237518");
 
 		public static string Wallet(string output) => System.Text.RegularExpressions.Regex.Match(output, @"copy\):\\n(0x[0-9a-f]{40})").Groups[1].Value;
 	}

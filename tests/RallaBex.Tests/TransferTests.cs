@@ -7,8 +7,6 @@ namespace RallaBex.Tests
 {
 	// TALNETRA, xKN and ETH transfers, the recovery QR code, claim requests.
 	public class TransferTests {
-		const string AliceDevice = "DeviceId=111222333444555";
-
 		static string Transfer(string recipient, string amount, string kind, string password) =>
 			"tap transferButton\nwait TransferActivity resumed\ntype recipient " + recipient + "\ntype amount " + amount + "\ncheck " + kind +
 			"\ntap next_btn\nwait TransferConfirmActivity resumed\ntype wpwd1 " + password + "\ntap change_pwd_btn\n";
@@ -18,7 +16,7 @@ namespace RallaBex.Tests
 		[Fact]
 		public void TalnetraTransferIsCheckedAndSettlesBetweenUsers() {
 			using var backend = new Backend();
-			using var device = new Device(backend, Device.NewData(), "--build", AliceDevice);
+			using var device = new Device(backend, Device.NewData(), "--build", Scripts.AliceDevice);
 			string output = device.Run(Scripts.AliceWallet + "tap transferButton\nwait TransferActivity resumed\ntap next_btn\nwait valid amount\n" +
 				"type amount 5\ntap next_btn\nwait the recipient\ntype recipient dave@example.com\ncheck type_blockchain\ntap next_btn\nwait valid wallet address\n" +
 				"check type_talnetra\ntap next_btn\nwait TransferConfirmActivity resumed\nscreen\nwait rec_amount\ntype wpwd1 Wrong#123\ntap change_pwd_btn\nwait Incorrect passphrase\n" +
@@ -36,7 +34,7 @@ namespace RallaBex.Tests
 			Assert.Contains("[overlay] You are attempting to send TALNETRA to an invalid recipient.", output);
 			Assert.Contains("[overlay] Not enough transactable TALNETRA available!", output);
 			Assert.Contains("[wait] ok Transactable=245", output);
-			string dave = backend.Api("talnetra_login.php?email=dave@example.com&pass=Dave%232024&pid=2").GetProperty("token").GetString();
+			string dave = Scripts.Token(backend, "dave@example.com", "Dave#2024", "2");
 			Assert.Equal("25", backend.Api("talnetra_get_balance_tran.php?jwt=" + dave).GetProperty("current").GetString());
 			var payment = backend.Api("talnetra_list_notifications.php?jwt=" + dave).GetProperty("trans")[0];
 			Assert.Equal("alice@example.com", payment[4].GetString());
@@ -46,7 +44,7 @@ namespace RallaBex.Tests
 		[Fact]
 		public void TokenTransferGoesOnChainAndAFailedOneIsRecorded() {
 			using var backend = new Backend();
-			using var device = new Device(backend, Device.NewData(), "--build", AliceDevice);
+			using var device = new Device(backend, Device.NewData(), "--build", Scripts.AliceDevice);
 			string wallet = Scripts.Wallet(device.Run(Scripts.AliceWallet + "screen\nwait Ether=\n"));
 			backend.SendTokens(wallet, "8ac7230489e80000");
 			backend.SendEther(wallet, "0x2386f26fc10000");
@@ -54,9 +52,9 @@ namespace RallaBex.Tests
 			string output = device.Run(Transfer(recipient, "2", "type_blockchain", "Wrong#123") + "wait Error:\ntap okOverlayButton\nback\nwait TransferActivity resumed\nback\nwait WalletActivity resumed\n" +
 				Transfer(recipient, "2", "type_blockchain", "Secret#123") + "wait being processed\ntap okOverlayButton\nwait WalletActivity resumed\n");
 			Assert.Contains("[overlay] Error: could not decrypt key", output);
-			string balance = backend.Rpc("eth_call", new System.Collections.Generic.Dictionary<string, string> { ["to"] = backend.Api("talnetra_get_settings.php?hass=%3Cadmin-hash%3E").GetProperty("settings").GetProperty("talnetra_contract").GetString(), ["data"] = "0x70a08231" + recipient.Substring(2).PadLeft(64, '0') }, "latest").GetString();
+			string balance = backend.Rpc("eth_call", new System.Collections.Generic.Dictionary<string, string> { ["to"] = backend.TokenContract, ["data"] = "0x70a08231" + recipient.Substring(2).PadLeft(64, '0') }, "latest").GetString();
 			Assert.Equal(BigInteger.Parse("2000000000000000000"), Hex(balance));
-			string alice = backend.Api("talnetra_login.php?email=alice@example.com&pass=Alice%232024&pid=111222333444555").GetProperty("token").GetString();
+			string alice = Scripts.Token(backend, "alice@example.com", "Alice#2024", "111222333444555");
 			var rows = backend.Api("talnetra_tran_list.php?jwt=" + alice + "&type=blockchain").GetProperty("trans").EnumerateArray().Select(r => r[4].GetString()).ToList();
 			Assert.Contains("failed", rows);
 			Assert.Equal(2, rows.Count);

@@ -25,7 +25,7 @@ namespace RallaBex.Tests
 		[Fact]
 		public void DashboardShowsBalancesCountAndAddress() {
 			using var backend = new Backend();
-			string alice = backend.Api("talnetra_login.php?email=alice@example.com&pass=Alice%232024&pid=1").GetProperty("token").GetString();
+			string alice = Scripts.Token(backend, "alice@example.com", "Alice#2024", "1");
 			backend.Api("talnetra_save_tran.php?jwt=" + alice + "&type=talnetra&amount=5&tm=bob@example.com");
 			using var device = new Device(backend, Device.NewData());
 			string output = device.Run(Scripts.BobDashboard + "wait Events & Notifications (1)\ntap addr_address\nwait clipboard\n" +

@@ -6,25 +6,20 @@ namespace RallaBex.Tests
 {
 	// The wallet dashboard, the Events & Notifications tabs, request payment, quick pay.
 	public class WalletTests {
-		const string AliceDevice = "DeviceId=111222333444555";
-
-		static string Token(Backend backend, string email, string password, string pid) =>
-			backend.Api("talnetra_login.php?email=" + email + "&pass=" + password.Replace("#", "%23") + "&pid=" + pid).GetProperty("token").GetString();
-
 		[Fact]
 		public void DashboardShowsFourBalancesAndSendsUnvalidatedUsersBack() {
 			using var backend = new Backend();
-			string dave = Token(backend, "dave@example.com", "Dave#2024", "2");
+			string dave = Scripts.Token(backend, "dave@example.com", "Dave#2024", "2");
 			backend.Api("talnetra_save_tran.php?jwt=" + dave + "&type=talnetra&amount=3&tm=alice@example.com");
 			string data = Device.NewData();
-			string output = Device.Run(backend, data, Scripts.AliceWallet + "wait (1)\nscreen\ntap addressTextEdit\nwait clipboard\ntap chartView1\nwait Claimed=\n", "--build", AliceDevice);
+			string output = Device.Run(backend, data, Scripts.AliceWallet + "wait (1)\nscreen\ntap addressTextEdit\nwait clipboard\ntap chartView1\nwait Claimed=\n", "--build", Scripts.AliceDevice);
 			Assert.Contains("chartView1: ChartView Ether=0 ETH; Unclaimed=500 xKN; Transactable=253 xKN; Claimed=0 xKN", output);
 			Assert.Contains("transactButton: Button \"Events & Notifications (1)\"", output);
 			Assert.Contains("[clipboard] " + Scripts.Wallet(output), output);
 			Assert.Contains("talnetra_get_balance_tran.php", output.Substring(output.IndexOf("[clipboard]")));
 
-			backend.Api("talnetra_set_kyc53.php?jwt=" + Token(backend, "alice@example.com", "Alice#2024", "111222333444555"));
-			output = Device.Run(backend, data, "wait PIN pad\npin 1234\nwait ValidationActivity resumed\n", "--build", AliceDevice);
+			backend.Api("talnetra_set_kyc53.php?jwt=" + Scripts.Token(backend, "alice@example.com", "Alice#2024", "111222333444555"));
+			output = Device.Run(backend, data, "wait PIN pad\npin 1234\nwait ValidationActivity resumed\n", "--build", Scripts.AliceDevice);
 			Assert.Contains("[activity] WalletActivity destroyed", output);
 			Assert.Contains("[activity] ValidationActivity resumed", output);
 		}
@@ -32,9 +27,9 @@ namespace RallaBex.Tests
 		[Fact]
 		public void EventTabsListEachKindOfEvent() {
 			using var backend = new Backend();
-			using var device = new Device(backend, Device.NewData(), "--build", AliceDevice);
+			using var device = new Device(backend, Device.NewData(), "--build", Scripts.AliceDevice);
 			string wallet = Scripts.Wallet(device.Run(Scripts.AliceWallet + "screen\nwait Ether=\n"));
-			string alice = Token(backend, "alice@example.com", "Alice#2024", "111222333444555"), dave = Token(backend, "dave@example.com", "Dave#2024", "2");
+			string alice = Scripts.Token(backend, "alice@example.com", "Alice#2024", "111222333444555"), dave = Scripts.Token(backend, "dave@example.com", "Dave#2024", "2");
 			backend.Api("talnetra_save_tran.php?jwt=" + alice + "&type=talnetra&amount=5&tm=dave@example.com");
 			backend.Api("talnetra_save_tran.php?jwt=" + dave + "&type=talnetra&amount=3&tm=alice@example.com");
 			backend.Api("talnetra_save_tran.php?jwt=" + alice + "&type=request&amount=7&tm=" + wallet.Substring(2) + "&msg=");
