@@ -60,9 +60,6 @@ namespace System.Json {
 		public static implicit operator string(JsonValue value) => value is null ? null : (string)((JsonPrimitive)value).Value;
 		public static implicit operator int(JsonValue value) => Convert.ToInt32(Raw(value), NumberFormatInfo.InvariantInfo);
 		public static implicit operator long(JsonValue value) => Convert.ToInt64(Raw(value), NumberFormatInfo.InvariantInfo);
-		public static implicit operator double(JsonValue value) => Convert.ToDouble(Raw(value), NumberFormatInfo.InvariantInfo);
-		public static implicit operator decimal(JsonValue value) => Convert.ToDecimal(Raw(value), NumberFormatInfo.InvariantInfo);
-		public static implicit operator bool(JsonValue value) => Convert.ToBoolean(Raw(value), NumberFormatInfo.InvariantInfo);
 	}
 
 	public class JsonPrimitive : JsonValue {
