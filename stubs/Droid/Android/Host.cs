@@ -39,6 +39,8 @@ namespace Android.App {
 
 		public static void Print(string line) {
 			line = line.Replace("\r", "").Replace("\n", "\\n");
+			// The console stream locks Console.Out while it writes, and the app's lines come in holding it: take it first.
+			lock(Console.Out)
 			lock(output) {
 				lines.Add(line);
 				stdout.WriteLine(line);
