@@ -6,12 +6,12 @@ namespace RallaBex.Tests
 			"wait login_btn\ntype email " + email + "\ntype password " + password + "\ntap login_btn\nwait PIN pad\n";
 
 		// alice (PIN 1234, KYC passed) logs in and creates her wallet: the dashboard follows.
-		public const string AliceWallet = "wait login_btn\ntype email alice@example.com\ntype password Alice#2024\ntap login_btn\nwait PIN pad\n" +
+		public static readonly string AliceWallet = Login("alice@example.com", "Alice#2024") +
 			"pin 1234\nwait WalletSetupActivity resumed\ntype wpwd Secret#123\ntype wpwd2 Secret#123\ncheck agree_box\ntap go_back\n" +
 			"wait WalletActivity resumed\nwait Ether=\n";
 
 		// bob (no PIN yet, KYC not started) sets his PIN and wallet: the validation dashboard follows.
-		public const string BobDashboard = "wait login_btn\ntype email bob@example.com\ntype password Bob#2024\ntap login_btn\nwait PIN pad\n" +
+		public static readonly string BobDashboard = Login("bob@example.com", "Bob#2024") +
 			"pin 5678\nwait again\npin 5678\nwait WalletSetupActivity resumed\ntype wpwd Secret#123\ntype wpwd2 Secret#123\ncheck agree_box\ntap go_back\n" +
 			"wait ValidationActivity resumed\nwait Ether=\nscreen\nwait addr_address\n";
 
