@@ -42,7 +42,7 @@ namespace RallaBex.Droid.Helpers {
 			ISharedPreferences prefss = Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(Android.App.Application.Context);
 			var editor = prefss.Edit();
 			if(new_device) {
-				JsonValue res = await WebApi.AttemptLoginDevice(email, pwd, imei, prevpin).ConfigureAwait(false);
+				JsonValue res = await WebApi.AttemptLoginDevice(email, pwd, imei, prevpin);
 				if(res.Count > 0) {
 					string status = (string)res["status"];
 					switch(status) {
@@ -150,7 +150,7 @@ namespace RallaBex.Droid.Helpers {
 					return -2;
 				}
 			}
-			return 0;
+			return -2;
 		}
 
 		public static async void PinHandler(object sender, PasscodeEnteredEventArgs e) {
@@ -163,14 +163,17 @@ namespace RallaBex.Droid.Helpers {
 			if(my_pin != "") { //pin exists
 				if(hash.ValidatePassword_Single(e.GetPasscodeAsString(), my_pin, pepp, 1000, 128)) { //pin is correct
 					prevpin = e.GetPasscodeAsString();
+					prefss.Edit().PutInt("pin_tries", 0).Apply();
 					startWalletActivity(cur_caller);
 					PasscodeManager.Dismiss();
 				} else {
-					tries++;
+					tries = prefss.GetInt("pin_tries", 0) + 1; // kept in the preferences, so a restart does not reset it
+					prefss.Edit().PutInt("pin_tries", tries).Apply();
 					ToastMaker.Make("Wrong PIN code!").Show();
 					PasscodeManager.WrongPasscode(); //alert wrong pin
 					if(tries == 3) {
 						tries = 0;
+						prefss.Edit().PutInt("pin_tries", 0).Apply();
 						await WebApi.TalnetraPINBlock(tok);
 						ShowOverlay("Your account has been locked for 30 minutes. Please login to your web account and reset your PIN from the 'Change PIN' link on the left side pull-down menu.", true);
 					}
@@ -208,6 +211,9 @@ namespace RallaBex.Droid.Helpers {
 									PasscodeManager.Dismiss();
 									break;
 								default:
+									PasscodeManager.WrongPasscode();
+									confirmed = false;
+									prevpin = "";
 									break;
 								}
 							} else {
@@ -235,7 +241,7 @@ namespace RallaBex.Droid.Helpers {
 			if(tok != "") tok = hash.Decrypt(tok, BouncyCastleHashing.salt_and_pepper); //used for decryption
 			if(tok != "" && BaseActivity.is_initial) {
 				int sts = await CheckUserStatus(tok);
-				if(sts < -1) { ShowOverlay("API error: Please try again and confirm you are connected to the Internet!", true); return; }
+				if(sts < 0) { ShowOverlay("API error: Please try again and confirm you are connected to the Internet!", true); return; }
 				else if(sts == 1) { ShowOverlay("PIN incorrectly entered too many times. Your account is now locked for the next 30 minutes. Please login to your web account and reset your PIN from the 'Change PIN' link on the left side pull-down menu.", true); return; }
 				else if(sts != 0) { ShowOverlay("Looks like your account is suspended. Please contact us for more information.", true); return; }
 			}
@@ -340,7 +346,7 @@ namespace RallaBex.Droid.Helpers {
 								my_view.LayoutParameters = lp;
 							} catch(System.Exception ex) { }
 						}));
-						timer.Enabled = false;
+						((System.Timers.Timer)sender).Enabled = false;
 					}
 				} catch(System.Exception ex) { }
 			});

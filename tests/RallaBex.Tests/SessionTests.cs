@@ -46,7 +46,9 @@ namespace RallaBex.Tests
 			using var backend = new Backend();
 			string data = Device.NewData();
 			string output = Device.Run(backend, data, Scripts.Login("alice@example.com", "Alice#2024") +
-				"pin 0000\nwait Wrong PIN\npin 0001\nwait Wrong PIN\npin 0002\nwait locked for 30 minutes\n");
+				"pin 0000\nwait Wrong PIN\npin 0001\nwait Wrong PIN\n");
+			Assert.DoesNotContain("talnetra_pin_block.php", output);
+			output = Device.Run(backend, data, "wait PIN pad\npin 0002\nwait locked for 30 minutes\n");
 			Assert.Contains("[toast] Wrong PIN code!", output);
 			Assert.Contains("talnetra_pin_block.php", output);
 			Assert.Contains("[overlay] Your account has been locked for 30 minutes.", output);
