@@ -37,14 +37,14 @@ namespace RallaBex.Droid.Helpers {
 				var networkOperatorName = "";
 				try {
 					phoneNetworkOperator = manager.NetworkOperator;
+					networkOperatorName = manager.NetworkOperatorName;
 					if(LicensedPlayers) {
-						networkOperatorName = manager.NetworkOperatorName;
 						if(manager.NetworkOperatorName == "T-Mobile") {
 							if(Build.Radio == "unknown" && Build.Serial == "unknown" && Build.Manufacturer == "samsung") things++;
 						}
 					}
 				} catch { phoneNetworkOperator = ""; things++; }
-				if(phoneNetworkOperator.Contains("Android")) things++;
+				if(networkOperatorName.Contains("Android")) things++;
 			} catch { things++; }
 			if(LicensedPlayers) {
 				if(Build.Display.Contains("andy") || Build.Hardware.Contains("andy")) things++;
