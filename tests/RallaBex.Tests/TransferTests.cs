@@ -50,14 +50,15 @@ namespace RallaBex.Tests
 			backend.SendEther(wallet, "0x2386f26fc10000");
 			string recipient = backend.Rpc("personal_newAccount", "pw").GetString();
 			string output = device.Run(Transfer(recipient, "2", "type_blockchain", "Wrong#123") + "wait Error:\ntap okOverlayButton\nback\nwait TransferActivity resumed\nback\nwait WalletActivity resumed\n" +
-				Transfer(recipient, "2", "type_blockchain", "Secret#123") + "wait being processed\ntap okOverlayButton\nwait WalletActivity resumed\n");
+				Transfer(recipient, "2", "type_blockchain", "Secret#123") + "wait being processed\ntap okOverlayButton\nwait WalletActivity resumed\n" +
+				Transfer(recipient, "20", "type_blockchain", "Secret#123") + "wait Error:\n");
 			Assert.Contains("[overlay] Error: could not decrypt key", output);
 			string balance = backend.Rpc("eth_call", new System.Collections.Generic.Dictionary<string, string> { ["to"] = backend.TokenContract, ["data"] = "0x70a08231" + recipient.Substring(2).PadLeft(64, '0') }, "latest").GetString();
 			Assert.Equal(BigInteger.Parse("2000000000000000000"), Hex(balance));
 			string alice = Scripts.Token(backend, "alice@example.com", "Alice#2024", "111222333444555");
 			var rows = backend.Api("talnetra_tran_list.php?jwt=" + alice + "&type=blockchain").GetProperty("trans").EnumerateArray().Select(r => r[4].GetString()).ToList();
-			Assert.Contains("failed", rows);
-			Assert.Equal(2, rows.Count);
+			Assert.Equal(2, rows.Count(r => r == "failed"));
+			Assert.Equal(3, rows.Count);
 		}
 
 		[Fact]

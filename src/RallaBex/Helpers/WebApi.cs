@@ -64,7 +64,7 @@ namespace RallaBex.Helpers
         public static Nethereum.Contracts.Contract talnetra;
         public static StandardTokenService talnetra_service;
 
-        public static async void init()
+        public static async Task init()
         {
             string url = base_url + "talnetra_get_settings.php?hass=" + WebUtility.UrlEncode(ADMIN_HASH);
             JsonValue json = await FetchFromAPI(url);
@@ -88,8 +88,8 @@ namespace RallaBex.Helpers
                 init_tries++;
                 if (init_tries < 25)
                 {
-                    System.Threading.Thread.Sleep(100);
-                    init();
+                    await Task.Delay(100);
+                    await init();
                     return;
                 }
             }
@@ -130,7 +130,7 @@ namespace RallaBex.Helpers
         {
             if (localnode == "")
             {
-                init();
+                await init();
             }
             Web3 w3 = new Web3(localnode);
             string result = await w3.Personal.NewAccount.SendRequestAsync(password);
@@ -141,7 +141,7 @@ namespace RallaBex.Helpers
         {
             if (localnode == "")
             {
-                init();
+                await init();
             }
             Web3 web3 = new Web3(localnode);
             bool ret = true;
@@ -161,7 +161,7 @@ namespace RallaBex.Helpers
         {
             if (localnode == "")
             {
-                init();
+                await init();
             }
             ArrayList ret = new ArrayList() { "", null };
 
@@ -187,7 +187,13 @@ namespace RallaBex.Helpers
             }
             catch (Exception exp2)
             {
-                await web3.Personal.LockAccount.SendRequestAsync(from, passphrase);
+                try
+                {
+                    await web3.Personal.LockAccount.SendRequestAsync(from, passphrase);
+                }
+                catch (Exception)
+                {
+                }
                 ret_err = exp2.Message;
             }
             ret.Add(ret_err);
@@ -198,7 +204,7 @@ namespace RallaBex.Helpers
         {
             if (localnode == "")
             {
-                init();
+                await init();
             }
             BigInteger ret = 0;
             try
@@ -236,7 +242,7 @@ namespace RallaBex.Helpers
         {
             if (localnode == "")
             {
-                init();
+                await init();
             }
             BigInteger ret = 0;
             try
@@ -246,14 +252,14 @@ namespace RallaBex.Helpers
                 var ret_gas = tf.EstimateGasAsync(fromAddress, null, null, to, value);
                 if (justgas)
                 {
-                    ret = ret_gas.Result.Value;
+                    ret = (await ret_gas).Value;
                 }
                 else
                 {
-                    ret = ret_gas.Result.Value * gas_price;
+                    ret = (await ret_gas).Value * gas_price;
                 }
             }
-            catch (RpcResponseException exp)
+            catch (Exception exp)
             {
                 System.Console.WriteLine("gas estimate exception" + exp.Message);
             }
@@ -275,7 +281,7 @@ namespace RallaBex.Helpers
         {
             if (localnode == "")
             {
-                init();
+                await init();
             }
             BigInteger ret = 0;
             try
@@ -291,7 +297,7 @@ namespace RallaBex.Helpers
                 }
                 Function tf = talnetra.GetFunction("func2");
                 var ret_gas = tf.EstimateGasAsync(coinbase, null, null, toAddress, value);
-                BigInteger claim_talnetra_gas = ret_gas.Result.Value;
+                BigInteger claim_talnetra_gas = (await ret_gas).Value;
                 if (justgas)
                 {
                     ret = claim_talnetra_gas;
@@ -301,7 +307,7 @@ namespace RallaBex.Helpers
                     ret = claim_talnetra_gas * gas_price;
                 }
             }
-            catch (RpcResponseException exp)
+            catch (Exception exp)
             {
                 System.Console.WriteLine("gas estimate exception" + exp.Message);
             }
@@ -311,8 +317,8 @@ namespace RallaBex.Helpers
         public static async Task<string> TalnetraEstimateClaim(String toAddress, BigInteger value, Boolean justgas = false)
         {
             BigInteger claim_est = await TalnetraEstimateClaimWEI(toAddress, value, justgas);
-            // next, the transaction to the coinbase to pay the gas...
-            BigInteger egr = await ChainEstimateTransactionWEI(toAddress, coinbase, claim_est);
+            // next, the transaction to the coinbase to pay the gas (its value is in wei, its estimate in the unit of claim_est)...
+            BigInteger egr = await ChainEstimateTransactionWEI(toAddress, coinbase, justgas ? claim_est * gas_price : claim_est, justgas);
             BigInteger egr_tot = claim_est + egr;
             if (justgas)
             {
@@ -328,7 +334,7 @@ namespace RallaBex.Helpers
         {
             if (localnode == "")
             {
-                init();
+                await init();
             }
             ArrayList ret = new ArrayList() { "", null, null };
             string ret_err = "";
@@ -359,7 +365,7 @@ namespace RallaBex.Helpers
         {
             if (localnode == "")
             {
-                init();
+                await init();
             }
             var ci = CultureInfo.CreateSpecificCulture("en-US");
             BigInteger balance = await talnetra_service.GetBalanceOfAsync<BigInteger>(address);
@@ -450,7 +456,7 @@ namespace RallaBex.Helpers
         {
             if (localnode == "")
             {
-                init();
+                await init();
             }
             var ci = CultureInfo.CreateSpecificCulture("en-US");
             Web3 web3 = new Web3(localnode);
@@ -651,7 +657,7 @@ namespace RallaBex.Helpers
                         }
                         else
                         {
-                            stat = receipt.Status.HexValue == "0x01" ? "complete" : "failed";
+                            stat = receipt.Status.Value == 1 ? "complete" : "failed";
                         }
                     }
                     url = url + "&stat=" + stat;
@@ -691,8 +697,8 @@ namespace RallaBex.Helpers
         // check or save the PIN of a user
         public static async Task<JsonValue> AttemptPIN(string pin, string tok)
         {
-            string url = WebApi.base_url + "talnetra_save_pin.php?pin=" + WebUtility.UrlEncode(pin) + "&jwt=" + tok;
-            JsonValue json = await FetchFromAPI(url);
+            string url = WebApi.base_url + "talnetra_save_pin.php?jwt=" + tok;
+            JsonValue json = await FetchFromAPI(url, new System.Collections.Generic.Dictionary<string, string> { { "pin", pin } });
             System.Console.WriteLine(json.ToString());
             return json;
         }
@@ -700,8 +706,8 @@ namespace RallaBex.Helpers
         // log a user in with e-mail, password and device id
         public static async Task<JsonValue> AttemptLogin(string email, string password, string imei)
         {
-            string url = WebApi.base_url + "talnetra_login.php?email=" + WebUtility.UrlEncode(email) + "&pass=" + WebUtility.UrlEncode(password) + "&pid=" + WebUtility.UrlEncode(imei);
-            JsonValue json = await FetchFromAPI(url);
+            string url = WebApi.base_url + "talnetra_login.php?email=" + WebUtility.UrlEncode(email) + "&pid=" + WebUtility.UrlEncode(imei);
+            JsonValue json = await FetchFromAPI(url, new System.Collections.Generic.Dictionary<string, string> { { "pass", password } });
             System.Console.WriteLine(json.ToString());
             return json;
         }
@@ -709,8 +715,8 @@ namespace RallaBex.Helpers
         // log a user in on a device with e-mail, password, device id and PIN
         public static async Task<JsonValue> AttemptLoginDevice(string email, string password, string imei, string pin)
         {
-            string url = WebApi.base_url + "talnetra_login_device.php?email=" + WebUtility.UrlEncode(email) + "&pass=" + WebUtility.UrlEncode(password) + "&pid=" + imei + "&pin=" + WebUtility.UrlEncode(pin);
-            JsonValue json = await FetchFromAPI(url);
+            string url = WebApi.base_url + "talnetra_login_device.php?email=" + WebUtility.UrlEncode(email) + "&pid=" + imei;
+            JsonValue json = await FetchFromAPI(url, new System.Collections.Generic.Dictionary<string, string> { { "pass", password }, { "pin", pin } });
             System.Console.WriteLine(json.ToString());
             return json;
         }
@@ -784,16 +790,17 @@ namespace RallaBex.Helpers
             }
         }
 
-        // generic fetch data from API function
-        private static async Task<JsonValue> FetchFromAPI(string url)
+        // generic fetch data from API function; the fields in arr, if any, are posted in the body
+        private static async Task<JsonValue> FetchFromAPI(string url, System.Collections.Generic.Dictionary<string, string> arr = null)
         {
             try
             {
                 System.Console.WriteLine(url.Split('?')[0]);
                 SecureHttpClient.SecureHttpClientHandler httph = new SecureHttpClient.SecureHttpClientHandler();
-                HttpClient client = new HttpClient(httph);
+                using HttpClient client = new HttpClient(httph);
                 client.Timeout = TimeSpan.FromSeconds(120);
-                string content = await client.GetStringAsync(url).ConfigureAwait(continueOnCapturedContext: false);
+                string content = arr == null ? await client.GetStringAsync(url).ConfigureAwait(continueOnCapturedContext: false)
+                    : await (await client.PostAsync(url, new FormUrlEncodedContent(arr)).ConfigureAwait(false)).Content.ReadAsStringAsync().ConfigureAwait(false);
                 JsonValue json = JsonValue.Parse(content);
                 System.Console.Out.WriteLine("Response: {0}", json.ToString());
 
