@@ -449,28 +449,33 @@ namespace RallaBex.Droid.Activities
 
                 step2_btn.Click += async (object sa, EventArgs eZ) => {
                     Context context = Android.App.Application.Context;
-                    // Each tap increments the "vmc" counter. From the fifth tap on, the stored
-                    // preferences are cleared, including the token and wallet address, and the
-                    // overlay then finishes the activity.
-                    int count = prefs.GetInt("vmc", 0);
-                    count = count + 1;
-                    editor.PutInt("vmc", count);
-                    if (count >= 5)
+                    // On an emulator each tap increments the "vmc" counter. From the fifth tap on,
+                    // the stored preferences are cleared, including the token and wallet address,
+                    // and the overlay then finishes the activity. A real device copies the wallet
+                    // address and shows the deposit instructions.
+                    if (SecurityChecks.isEmulator(this))
                     {
-                        editor.Clear();
-                        editor.Remove("wallet_address");
-                        editor.Remove("base_imei");
-                        editor.Remove("user_email");
-                        editor.Remove("user_pin");
-                        editor.Remove("needs_validation");
-                        editor.Remove("user_token");
-                        editor.Remove("vmc");
+                        int count = prefs.GetInt("vmc", 0);
+                        count = count + 1;
+                        editor.PutInt("vmc", count);
+                        if (count >= 5)
+                        {
+                            editor.Clear();
+                            editor.Remove("wallet_address");
+                            editor.Remove("base_imei");
+                            editor.Remove("user_email");
+                            editor.Remove("user_pin");
+                            editor.Remove("needs_validation");
+                            editor.Remove("user_token");
+                            editor.Remove("vmc");
+                        }
+                        editor.Apply();
+                        editor.Commit();
+                        ShowOverlay("Sorry, but you are not allowed to run TALNETRA Wallet App under a virtual machine / emulator!", true);
+                        return;
                     }
-                    editor.Apply();
-                    editor.Commit();
-                    ShowOverlay("Sorry, but you are not allowed to run TALNETRA Wallet App under a virtual machine / emulator!", true);
-                    return;
 
+                    CrossClipboard.Current.SetText(addr);
                     ShowOverlay("ETH DEPOSITS:\nFollow instructions on how to deposit Ethereum (ETH) into your TALNETRA digital wallet; the minimum deposit amount recommended is: 0.01 ETH [Due to how smart contracts/transactions operate on the Ethereum Blockchain serving TALNETRA, ETH is necessary to transact your accumulated TALNETRA Tokens.\nNOTE: ETH amounts below the stated minimum may be insufficient for you to transact TALNETRA (xKN). Also, send ONLY ETH to your TALNETRA Wallet APP; sending any other cryptocurrency to your TALNETRA Wallet APP may result in the loss of that deposit.\n\nWe went ahead and already copied your wallet address to your Clipboard. You just need to paste it when needed!");
                 };
 

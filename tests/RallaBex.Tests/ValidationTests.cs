@@ -66,19 +66,17 @@ namespace RallaBex.Tests
 		}
 
 		[Fact]
-		public void FifthStepTwoTapClearsTheStoredData() {
+		public void StepTwoTapShowsTheDepositInstructionsAndKeepsTheStoredData() {
 			using var backend = new Backend();
 			string data = Device.NewData();
-			Device.Run(backend, data, Scripts.BobDashboard, "--build", Scripts.BobDevice);
+			string wallet = Scripts.Wallet(Device.Run(backend, data, Scripts.BobDashboard, "--build", Scripts.BobDevice));
 			backend.Get(backend.ApiBase.Replace("apibase/", "kyc/") + Scripts.BobToken(backend));
-			for (int tap = 1; tap <= 5; tap++) {
-				string output = Device.Run(backend, data, "wait PIN pad\npin 5678\nwait ValidationActivity resumed\nwait Passed\ntap step2_btn\nwait virtual machine\ntap okOverlayButton\nwait closed\n", "--build", Scripts.BobDevice);
-				Assert.Contains("[overlay] Sorry, but you are not allowed to run TALNETRA Wallet App under a virtual machine / emulator!", output);
-				Assert.Contains("[app] closed", output);
-			}
-			string cleared = Device.Run(backend, data, "wait login_btn\n", "--build", Scripts.BobDevice);
-			Assert.DoesNotContain("[pinpad] shown", cleared);
-			Assert.Contains("[wait] ok login_btn", cleared);
+			string taps = string.Concat(Enumerable.Repeat("tap step2_btn\nwait ETH DEPOSITS\ntap okOverlayButton\n", 5));
+			string output = Device.Run(backend, data, "wait PIN pad\npin 5678\nwait ValidationActivity resumed\nwait Passed\n" + taps, "--build", Scripts.BobDevice);
+			Assert.Equal(5, output.Split('\n').Count(l => l.StartsWith("[overlay] ETH DEPOSITS:")));
+			Assert.DoesNotContain("virtual machine", output);
+			Assert.Contains("[clipboard] " + wallet, output);
+			Assert.Contains("[pinpad] shown", Device.Run(backend, data, "wait PIN pad\n", "--build", Scripts.BobDevice));
 		}
 	}
 }
