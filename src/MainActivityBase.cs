@@ -209,6 +209,7 @@ namespace RallaBex.Droid
                     case "1":
                         Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                         {
+                            progress.Visibility = Android.Views.ViewStates.Invisible;
                             ToastMaker.Make("Wrong token!").Show();
                         });
                         break;
@@ -216,6 +217,7 @@ namespace RallaBex.Droid
                     case "2":
                         Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                         {
+                            progress.Visibility = Android.Views.ViewStates.Invisible;
                             ToastMaker.Make("Invalid token!").Show();
                         });
                         break;
@@ -228,7 +230,8 @@ namespace RallaBex.Droid
             {
                 Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                 {
-
+                    progress.Visibility = Android.Views.ViewStates.Invisible;
+                    ToastMaker.Make("Could not load your transactions! Please check your internet connection!").Show();
                 });
             }
 
@@ -366,7 +369,7 @@ namespace RallaBex.Droid
                 {
                     Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                     {
-
+                        progress.Visibility = Android.Views.ViewStates.Invisible;
                     });
                 }
             }
@@ -374,7 +377,8 @@ namespace RallaBex.Droid
             {
                 Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                 {
-
+                    progress.Visibility = Android.Views.ViewStates.Invisible;
+                    ToastMaker.Make("Could not load your transactions! Please check your internet connection!").Show();
                 });
             }
 

@@ -50,6 +50,16 @@ namespace RallaBex.Tests
 		}
 
 		[Fact]
+		public void ChainTabsWithoutTransactionsStopLoading() {
+			using var backend = new Backend();
+			string output = Device.Run(backend, Device.NewData(), Scripts.AliceWallet + "tap transactButton\nwait TransactionsActivity resumed\n" +
+				"tab 2\nwait No transactions found\ntab 4\nwait No transactions found\ntab 2\nscreen\ntab 4\nscreen\nwait [*4 Ether]\n");
+			string tabs = output.Substring(output.LastIndexOf("[wait] ok No transactions found"));
+			Assert.Equal(2, tabs.Split('\n').Count(l => l.Contains("transactions_list: ListView, 0 rows")));
+			Assert.DoesNotContain("progressbar: ProgressBar", tabs);
+		}
+
+		[Fact]
 		public void RequestPaymentQrCodeFillsTheTransferOnQuickPay() {
 			using var backend = new Backend();
 			using var device = new Device(backend, Device.NewData());
