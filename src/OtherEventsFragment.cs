@@ -75,9 +75,9 @@ namespace RallaBex.Droid
                 if (oth.Length == 0)
                 {
                     string amount = item[8].ToString().Trim('"'); //x-amount
-                    // double.Parse uses the current culture, so a decimal amount from the server
-                    // depends on the device locale.
-                    var ba = double.Parse(amount);
+                    // The server sends a dot as the decimal separator, so the amount is parsed in
+                    // the invariant culture whatever the device locale.
+                    var ba = double.Parse(amount, System.Globalization.CultureInfo.InvariantCulture);
                     // Only amounts with method "blockchain" are scaled down by 10^18. For example,
                     // "2500000000000000000" becomes 2.5, while other methods are shown as sent.
                     if (item[9].ToString().Trim('"') == "blockchain") //eth-network
@@ -150,7 +150,7 @@ namespace RallaBex.Droid
                                 if (oth.Length == 0)
                                 {
                                     string amount = valo[8].ToString().Trim('"'); //x-amount
-                                    var ba = double.Parse(amount);
+                                    var ba = double.Parse(amount, System.Globalization.CultureInfo.InvariantCulture);
                                     if (valo[9].ToString().Trim('"') == "blockchain") //eth-network
                                         ba = ba / (Math.Pow(10, 18));
                                     amount = ba.ToString("0." + new String('#', 339));

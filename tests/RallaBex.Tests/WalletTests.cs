@@ -60,6 +60,20 @@ namespace RallaBex.Tests
 		}
 
 		[Fact]
+		public void OtherEventsReadDecimalAmountsOnACommaLocale() {
+			using var backend = new Backend();
+			string dave = Scripts.Token(backend, "dave@example.com", "Dave#2024", "2");
+			backend.Api("talnetra_save_tran.php?jwt=" + dave + "&type=talnetra&amount=2.5&tm=alice@example.com");
+			string locale = System.Environment.GetEnvironmentVariable("LC_ALL");
+			System.Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
+			using var device = new Device(backend, Device.NewData());
+			System.Environment.SetEnvironmentVariable("LC_ALL", locale);
+			string output = device.Run(Scripts.AliceWallet + "tap transactButton\nwait TransactionsActivity resumed\ntab 3\nwait Received\nscreen\nitem list 0\nwait Event:\n");
+			Assert.Contains("Received 2,5 xKN from Dixon Dave", output);
+			Assert.Contains("Amount: 2,5 xKN", output);
+		}
+
+		[Fact]
 		public void RequestPaymentQrCodeFillsTheTransferOnQuickPay() {
 			using var backend = new Backend();
 			using var device = new Device(backend, Device.NewData());
