@@ -125,13 +125,11 @@ namespace RallaBex.Droid
                 switch (retres)
                 {
                     case "0":
-                        // A fresh list is assigned before the UI callback fills it. A click that
-                        // arrives in between finds an empty or partial list.
-                        notis = new List<System.Json.JsonArray>();
                         // Adapter and view changes must run on the UI thread. The list is also
                         // filled here so that notis and the adapter grow together.
                         CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                         {
+                            notis = new List<System.Json.JsonArray>();
                             progress.Visibility = ViewStates.Invisible;
                             var adapter_lst = new List<Tuple<string, string>>();
                             foreach (System.Json.JsonArray valo in results["trans"])
