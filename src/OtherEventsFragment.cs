@@ -165,17 +165,19 @@ namespace RallaBex.Droid
                             list.Adapter = new TwoLineListItem_Adapter(CrossCurrentActivity.Current.Activity, adapter_lst);
                         });
                         break;
-                    // Statuses "1" and "2" only show a toast. Any other status leaves the list and
-                    // the progress bar unchanged.
+                    // Statuses "1" and "2" hide the progress bar and show a toast. Any other status
+                    // leaves the list and the progress bar unchanged.
                     case "1":
                         CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                         {
+                            progress.Visibility = ViewStates.Invisible;
                             ToastMaker.Make("Wrong token!").Show();
                         });
                         break;
                     case "2":
                         CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                         {
+                            progress.Visibility = ViewStates.Invisible;
                             ToastMaker.Make("Invalid token!").Show();
                         });
                         break;
@@ -186,6 +188,7 @@ namespace RallaBex.Droid
                 // A null or empty response is treated as a connection failure.
                 CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                 {
+                    progress.Visibility = ViewStates.Invisible;
                     ToastMaker.Make("Could not load your notifications! Please check your internet connection!").Show();
                 });
             }
