@@ -387,7 +387,7 @@ namespace RallaBex.Droid
         /// <summary>
         /// Loads the backend unclaimed and transactable balances, then the claimed token and ether
         /// balances for the address, and draws them. A null or empty backend response returns early
-        /// with the chart hidden and the progress bar showing.
+        /// with the progress bar hidden and the chart view showing, drawing no new chart.
         /// </summary>
         private async void calculateAndDisplayBalance()
         {
@@ -462,6 +462,8 @@ namespace RallaBex.Droid
 
                 RunOnUiThread(() =>
                 {
+                    p.Visibility = ViewStates.Invisible;
+                    chartView.Visibility = ViewStates.Visible;
                 });
 
                 return;
@@ -505,6 +507,8 @@ namespace RallaBex.Droid
 
                 RunOnUiThread(() =>
                 {
+                    p.Visibility = ViewStates.Invisible;
+                    chartView.Visibility = ViewStates.Visible;
                 });
 
                 return;

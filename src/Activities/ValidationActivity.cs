@@ -179,6 +179,8 @@ namespace RallaBex.Droid.Activities
             else
             {
                 RunOnUiThread(() => {
+                    p.Visibility = ViewStates.Invisible;
+                    chartView.Visibility = ViewStates.Visible;
                 });
                 return;
             }
