@@ -238,6 +238,7 @@ namespace RallaBex.Droid
                     addr = "";
                     var prefEditor = mPrefs.Edit();
                     prefEditor.PutString("wallet_address", "");
+                    prefEditor.Apply();
                 }
                 // Quotes are stripped because the stored value may still carry JSON string quotes.
                 addr = addr.Trim('"');
@@ -245,6 +246,7 @@ namespace RallaBex.Droid
                 //Re-save it just in case preferences decide to delete for some reason
                 var prefEdit1 = mPrefs.Edit();
                 prefEdit1.PutString("wallet_address", addr);
+                prefEdit1.Apply();
 
                 // The prefix is added only to long hex strings. Short values are left alone, so
                 // they are not mistaken for an address.
@@ -253,6 +255,7 @@ namespace RallaBex.Droid
                     addr = "0x" + addr;
                     var prefEdit2 = mPrefs.Edit();
                     prefEdit2.PutString("wallet_address", addr);
+                    prefEdit2.Apply();
                 }
 
                 // With no address the overlay is shown with fin = true, so pressing OK closes the
