@@ -120,6 +120,7 @@ namespace RallaBex.Droid
                 Android.App.Application.Context.StartActivity(i);
 
                 Finish();
+                return;
             }
 
             // The scanner must be initialized with the application before any Scan call.
