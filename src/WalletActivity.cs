@@ -404,7 +404,7 @@ namespace RallaBex.Droid
 
             string addr = mPrefs.GetString("wallet_address", "");
 
-            if (!addr.StartsWith("0x"))
+            if (addr != "" && !addr.StartsWith("0x"))
             {
                 addr = "0x" + addr;
             }

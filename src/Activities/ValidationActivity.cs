@@ -88,7 +88,7 @@ namespace RallaBex.Droid.Activities
             var addr = prefs.GetString("wallet_address", "");
             // Addresses are stored with or without the "0x" prefix. The chain query always gets
             // the prefixed form.
-            if (!addr.StartsWith("0x"))
+            if (addr != "" && !addr.StartsWith("0x"))
                 addr = "0x" + addr;
 
             // A fixed en-US culture lets server numbers with a dot decimal separator parse the
