@@ -101,9 +101,10 @@ namespace RallaBex.Droid.Fragments {
 		}
 		void startMainActivity() {
 			Intent intentMyBrowser = new Intent(Android.App.Application.Context, typeof(MainActivity));
+			intentMyBrowser.AddFlags(ActivityFlags.NewTask);
 			intentMyBrowser.AddFlags(ActivityFlags.ClearTop);
 			intentMyBrowser.AddFlags(ActivityFlags.SingleTop);
-			StartActivity(intentMyBrowser);
+			Android.App.Application.Context.StartActivity(intentMyBrowser);
 		}
 		void startWalletActivity() {
 			Intent intentMyBrowser = new Intent(Android.App.Application.Context, typeof(WalletActivity));
@@ -111,7 +112,7 @@ namespace RallaBex.Droid.Fragments {
 			intentMyBrowser.AddFlags(ActivityFlags.ClearTask);
 			intentMyBrowser.AddFlags(ActivityFlags.ClearTop);
 			intentMyBrowser.AddFlags(ActivityFlags.SingleTop);
-			StartActivity(intentMyBrowser);
+			Android.App.Application.Context.StartActivity(intentMyBrowser);
 		}
 		private void cancel_clicked(object sender, DialogClickEventArgs e) {
 			ToastMaker.Make("PIN canceled!").Show();
