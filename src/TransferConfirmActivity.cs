@@ -91,8 +91,16 @@ namespace RallaBex.Droid
 
 					// The scanned text is decoded by the server. Only a status "0" reply yields a
 					// "decoded" payload.
-					var res_dec = await WebApi.RallaBexRestore (tok, res_text, BouncyCastleHashing.salt_and_pepper);
-					if (res_dec.Count > 0) {
+					JsonValue res_dec;
+					try {
+						res_dec = await WebApi.RallaBexRestore (tok, res_text, BouncyCastleHashing.salt_and_pepper);
+					} catch (Exception e1) {
+						confirm_and_send.Text = btnt;
+						confirm_and_send.Enabled = true;
+						ToastMaker.Make ("Error: " + e1.Message).Show ();
+						return;
+					}
+					if (res_dec != null && res_dec.Count > 0) {
 						var st_rd = (string)res_dec ["status"];
 						if (st_rd != null && st_rd == "0") {
 							dec_qr = ((object)res_dec ["decoded"]).ToString ().Trim ('"');
