@@ -173,8 +173,8 @@ namespace RallaBex.Droid
 
 
 					// The amount is scaled to 18 decimals, so 1.5 gives 1500000000000000000.
-					// Computing in double loses precision past about 15 to 17 significant digits.
-					BigInteger tran_val = new BigInteger (((MainApplication)(this.Application)).transfer_amount * Math.Pow (10, 18));
+					// Computing in decimal avoids double rounding, so 2.3 gives 2300000000000000000.
+					BigInteger tran_val = new BigInteger ((decimal)((MainApplication)(this.Application)).transfer_amount * 1000000000000000000m);
 
 
 					JsonValue resp_trans;
