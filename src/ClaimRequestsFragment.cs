@@ -85,7 +85,7 @@ namespace RallaBex.Droid
             try
             {
                 var res = await WebApi.TalnetraGetTransactions(tok, "request", "", "", "");
-                // A null or empty response leaves the list and progress bar untouched.
+                // A null or empty response hides the progress bar and leaves the list untouched.
                 if (res != null && res.Count > 0)
                 {
                     // The JSON value's string form keeps its quotes, so they are trimmed before
@@ -123,9 +123,20 @@ namespace RallaBex.Droid
                             break;
                     }
                 }
+                else
+                {
+                    Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.RunOnUiThread(() => {
+                        progress.Visibility = ViewStates.Invisible;
+                        ToastMaker.Make("Could not load your claim requests! Please check your internet connection!").Show();
+                    });
+                }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.RunOnUiThread(() => {
+                    progress.Visibility = ViewStates.Invisible;
+                    ToastMaker.Make(ex.Message).Show();
+                });
             }
         }
 
