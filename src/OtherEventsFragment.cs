@@ -75,9 +75,9 @@ namespace RallaBex.Droid
                 if (oth.Length == 0)
                 {
                     string amount = item[8].ToString().Trim('"'); //x-amount
-                    // double.Parse uses the current culture, so a decimal amount from the server
-                    // depends on the device locale.
-                    var ba = double.Parse(amount);
+                    // The server sends a dot as the decimal separator, so the amount is parsed in
+                    // the invariant culture whatever the device locale.
+                    var ba = double.Parse(amount, System.Globalization.CultureInfo.InvariantCulture);
                     // Only amounts with method "blockchain" are scaled down by 10^18. For example,
                     // "2500000000000000000" becomes 2.5, while other methods are shown as sent.
                     if (item[9].ToString().Trim('"') == "blockchain") //eth-network
@@ -125,13 +125,11 @@ namespace RallaBex.Droid
                 switch (retres)
                 {
                     case "0":
-                        // A fresh list is assigned before the UI callback fills it. A click that
-                        // arrives in between finds an empty or partial list.
-                        notis = new List<System.Json.JsonArray>();
                         // Adapter and view changes must run on the UI thread. The list is also
                         // filled here so that notis and the adapter grow together.
                         CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                         {
+                            notis = new List<System.Json.JsonArray>();
                             progress.Visibility = ViewStates.Invisible;
                             var adapter_lst = new List<Tuple<string, string>>();
                             foreach (System.Json.JsonArray valo in results["trans"])
@@ -150,7 +148,7 @@ namespace RallaBex.Droid
                                 if (oth.Length == 0)
                                 {
                                     string amount = valo[8].ToString().Trim('"'); //x-amount
-                                    var ba = double.Parse(amount);
+                                    var ba = double.Parse(amount, System.Globalization.CultureInfo.InvariantCulture);
                                     if (valo[9].ToString().Trim('"') == "blockchain") //eth-network
                                         ba = ba / (Math.Pow(10, 18));
                                     amount = ba.ToString("0." + new String('#', 339));
@@ -167,17 +165,19 @@ namespace RallaBex.Droid
                             list.Adapter = new TwoLineListItem_Adapter(CrossCurrentActivity.Current.Activity, adapter_lst);
                         });
                         break;
-                    // Statuses "1" and "2" only show a toast. Any other status leaves the list and
-                    // the progress bar unchanged.
+                    // Statuses "1" and "2" hide the progress bar and show a toast. Any other status
+                    // leaves the list and the progress bar unchanged.
                     case "1":
                         CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                         {
+                            progress.Visibility = ViewStates.Invisible;
                             ToastMaker.Make("Wrong token!").Show();
                         });
                         break;
                     case "2":
                         CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                         {
+                            progress.Visibility = ViewStates.Invisible;
                             ToastMaker.Make("Invalid token!").Show();
                         });
                         break;
@@ -188,6 +188,7 @@ namespace RallaBex.Droid
                 // A null or empty response is treated as a connection failure.
                 CrossCurrentActivity.Current.Activity.RunOnUiThread(() =>
                 {
+                    progress.Visibility = ViewStates.Invisible;
                     ToastMaker.Make("Could not load your notifications! Please check your internet connection!").Show();
                 });
             }

@@ -91,8 +91,16 @@ namespace RallaBex.Droid
 
 					// The scanned text is decoded by the server. Only a status "0" reply yields a
 					// "decoded" payload.
-					var res_dec = await WebApi.RallaBexRestore (tok, res_text, BouncyCastleHashing.salt_and_pepper);
-					if (res_dec.Count > 0) {
+					JsonValue res_dec;
+					try {
+						res_dec = await WebApi.RallaBexRestore (tok, res_text, BouncyCastleHashing.salt_and_pepper);
+					} catch (Exception e1) {
+						confirm_and_send.Text = btnt;
+						confirm_and_send.Enabled = true;
+						ToastMaker.Make ("Error: " + e1.Message).Show ();
+						return;
+					}
+					if (res_dec != null && res_dec.Count > 0) {
 						var st_rd = (string)res_dec ["status"];
 						if (st_rd != null && st_rd == "0") {
 							dec_qr = ((object)res_dec ["decoded"]).ToString ().Trim ('"');
@@ -165,8 +173,8 @@ namespace RallaBex.Droid
 
 
 					// The amount is scaled to 18 decimals, so 1.5 gives 1500000000000000000.
-					// Computing in double loses precision past about 15 to 17 significant digits.
-					BigInteger tran_val = new BigInteger (((MainApplication)(this.Application)).transfer_amount * Math.Pow (10, 18));
+					// Computing in decimal avoids double rounding, so 2.3 gives 2300000000000000000.
+					BigInteger tran_val = new BigInteger ((decimal)((MainApplication)(this.Application)).transfer_amount * 1000000000000000000m);
 
 
 					JsonValue resp_trans;

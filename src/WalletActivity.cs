@@ -120,6 +120,7 @@ namespace RallaBex.Droid
                 Android.App.Application.Context.StartActivity(i);
 
                 Finish();
+                return;
             }
 
             // The scanner must be initialized with the application before any Scan call.
@@ -238,6 +239,7 @@ namespace RallaBex.Droid
                     addr = "";
                     var prefEditor = mPrefs.Edit();
                     prefEditor.PutString("wallet_address", "");
+                    prefEditor.Apply();
                 }
                 // Quotes are stripped because the stored value may still carry JSON string quotes.
                 addr = addr.Trim('"');
@@ -245,6 +247,7 @@ namespace RallaBex.Droid
                 //Re-save it just in case preferences decide to delete for some reason
                 var prefEdit1 = mPrefs.Edit();
                 prefEdit1.PutString("wallet_address", addr);
+                prefEdit1.Apply();
 
                 // The prefix is added only to long hex strings. Short values are left alone, so
                 // they are not mistaken for an address.
@@ -253,6 +256,7 @@ namespace RallaBex.Droid
                     addr = "0x" + addr;
                     var prefEdit2 = mPrefs.Edit();
                     prefEdit2.PutString("wallet_address", addr);
+                    prefEdit2.Apply();
                 }
 
                 // With no address the overlay is shown with fin = true, so pressing OK closes the
@@ -387,7 +391,7 @@ namespace RallaBex.Droid
         /// <summary>
         /// Loads the backend unclaimed and transactable balances, then the claimed token and ether
         /// balances for the address, and draws them. A null or empty backend response returns early
-        /// with the chart hidden and the progress bar showing.
+        /// with the progress bar hidden and the chart view showing, drawing no new chart.
         /// </summary>
         private async void calculateAndDisplayBalance()
         {
@@ -400,7 +404,7 @@ namespace RallaBex.Droid
 
             string addr = mPrefs.GetString("wallet_address", "");
 
-            if (!addr.StartsWith("0x"))
+            if (addr != "" && !addr.StartsWith("0x"))
             {
                 addr = "0x" + addr;
             }
@@ -462,6 +466,8 @@ namespace RallaBex.Droid
 
                 RunOnUiThread(() =>
                 {
+                    p.Visibility = ViewStates.Invisible;
+                    chartView.Visibility = ViewStates.Visible;
                 });
 
                 return;
@@ -505,6 +511,8 @@ namespace RallaBex.Droid
 
                 RunOnUiThread(() =>
                 {
+                    p.Visibility = ViewStates.Invisible;
+                    chartView.Visibility = ViewStates.Visible;
                 });
 
                 return;

@@ -50,6 +50,30 @@ namespace RallaBex.Tests
 		}
 
 		[Fact]
+		public void ChainTabsWithoutTransactionsStopLoading() {
+			using var backend = new Backend();
+			string output = Device.Run(backend, Device.NewData(), Scripts.AliceWallet + "tap transactButton\nwait TransactionsActivity resumed\n" +
+				"tab 2\nwait No transactions found\ntab 4\nwait No transactions found\ntab 2\nscreen\ntab 4\nscreen\nwait [*4 Ether]\n");
+			string tabs = output.Substring(output.LastIndexOf("[wait] ok No transactions found"));
+			Assert.Equal(2, tabs.Split('\n').Count(l => l.Contains("transactions_list: ListView, 0 rows")));
+			Assert.DoesNotContain("progressbar: ProgressBar", tabs);
+		}
+
+		[Fact]
+		public void OtherEventsReadDecimalAmountsOnACommaLocale() {
+			using var backend = new Backend();
+			string dave = Scripts.Token(backend, "dave@example.com", "Dave#2024", "2");
+			backend.Api("talnetra_save_tran.php?jwt=" + dave + "&type=talnetra&amount=2.5&tm=alice@example.com");
+			string locale = System.Environment.GetEnvironmentVariable("LC_ALL");
+			System.Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
+			using var device = new Device(backend, Device.NewData());
+			System.Environment.SetEnvironmentVariable("LC_ALL", locale);
+			string output = device.Run(Scripts.AliceWallet + "tap transactButton\nwait TransactionsActivity resumed\ntab 3\nwait Received\nscreen\nitem list 0\nwait Event:\n");
+			Assert.Contains("Received 2,5 xKN from Dixon Dave", output);
+			Assert.Contains("Amount: 2,5 xKN", output);
+		}
+
+		[Fact]
 		public void RequestPaymentQrCodeFillsTheTransferOnQuickPay() {
 			using var backend = new Backend();
 			using var device = new Device(backend, Device.NewData());
