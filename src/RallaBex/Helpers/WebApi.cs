@@ -804,7 +804,6 @@ namespace RallaBex.Helpers
                 JsonValue json = JsonValue.Parse(content);
                 System.Console.Out.WriteLine("Response: {0}", json.ToString());
 
-                client.Dispose();
                 return json;
             }
             catch (System.Exception)
