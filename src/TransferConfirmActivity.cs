@@ -48,7 +48,7 @@ namespace RallaBex.Droid
 					// without it skip the runtime check. Any failure in the check is ignored and
 					// the scan goes ahead.
 					if (this.GetType().GetMethod ("CheckSelfPermission") != null) {
-						if (CheckSelfPermission (Android.Manifest.Permission.Camera) != (int)Android.Content.PM.Permission.Granted) {
+						if (CheckSelfPermission (Android.Manifest.Permission.Camera) != Android.Content.PM.Permission.Granted) {
 							
 							ToastMaker.Make ("Camera permission needed! Please check settings for TALNETRA Wallet App and allow Camera permissions.").Show ();
 
@@ -103,7 +103,7 @@ namespace RallaBex.Droid
 					if (res_dec != null && res_dec.Count > 0) {
 						var st_rd = (string)res_dec ["status"];
 						if (st_rd != null && st_rd == "0") {
-							dec_qr = ((object)res_dec ["decoded"]).ToString ().Trim ('"');
+							dec_qr = res_dec ["decoded"].ToString ().Trim ('"');
 						} else {
 							confirm_and_send.Text = btnt;
 							confirm_and_send.Enabled = true;
@@ -192,9 +192,9 @@ namespace RallaBex.Droid
 					if (resp_trans != null && resp_trans.Count > 0) {
 						// A transaction id is taken only from a status "0" reply. An empty id
 						// stops a chain transfer before any funds move.
-						var status = ((object)resp_trans ["status"]).ToString().Trim('"');
+						var status = resp_trans ["status"].ToString().Trim('"');
 						if (status != null && status == "0") {
-							tran_id = ((object)resp_trans ["tran_id"]).ToString().Trim('"');
+							tran_id = resp_trans ["tran_id"].ToString().Trim('"');
 						}
 					}
 
@@ -206,7 +206,7 @@ namespace RallaBex.Droid
 					if (((MainApplication)(this.Application)).transfer_type == "talnetra") {
 						// For talnetra transfers the save reply is already the final result, with
 						// its status telling success, a wrong recipient or too little balance.
-						var stat = ((object)resp_trans ["status"]).ToString().Trim('"');
+						var stat = resp_trans ["status"].ToString().Trim('"');
 						if (stat != null) {
 							switch (stat) {
 							case "0": // ok
@@ -259,7 +259,7 @@ namespace RallaBex.Droid
 					bool res_chk = false;
 
 					if (resp_update != null && resp_update.Count > 0) {
-						var sr = ((object)resp_update ["status"]).ToString().Trim('"');
+						var sr = resp_update ["status"].ToString().Trim('"');
 						if (sr != null && sr == "0") {
 							res_chk = true;
 						}

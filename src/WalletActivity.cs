@@ -81,7 +81,7 @@ namespace RallaBex.Droid
 
             // The permission is requested only after the user taps OK on the indefinite snackbar;
             // request code 1.
-            if (((Context)this).CheckSelfPermission(Android.Manifest.Permission.ReadPhoneState) != Android.Content.PM.Permission.Granted)
+            if (CheckSelfPermission(Android.Manifest.Permission.ReadPhoneState) != Android.Content.PM.Permission.Granted)
             {
                 Snackbar
                     .Make(Window.PeekDecorView(), "We need phone permissions in order to read your device ID and ensure against duplicate accounts. In order to continue using the app, you will need to allow these permissions when the next modal dialog is displayed.",
@@ -170,8 +170,8 @@ namespace RallaBex.Droid
 
                 
 
-                address.SetTextSize(ComplexUnitType.Px, (float)textHeight);
-                claim_btn.SetTextSize(ComplexUnitType.Px, (float)textHeight);
+                address.SetTextSize(ComplexUnitType.Px, textHeight);
+                claim_btn.SetTextSize(ComplexUnitType.Px, textHeight);
 
                 LinearLayout.LayoutParams laybtn = new LinearLayout.LayoutParams(claim_btn.LayoutParameters);
                 laybtn.Height = screenWidthForEachButton;
@@ -602,7 +602,7 @@ namespace RallaBex.Droid
             chart.LabelTextSize = textHeight;
             // The radar scale is unclaimed plus claimed. Example: 40 + 60 gives a maximum of 100,
             // so transactable or ether values above that exceed the scale.
-            chart.MaxValue = (float)uncl_text + (float)cl_text;
+            chart.MaxValue = uncl_text + cl_text;
             chart.MinValue = 0;
 
 

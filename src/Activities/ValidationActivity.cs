@@ -279,7 +279,7 @@ namespace RallaBex.Droid.Activities
             int height_px = height / 45;
 
             chart = new RadarChart() { Entries = entries };
-            chart.LabelTextSize = (float)height_px;
+            chart.LabelTextSize = height_px;
             // cl_text is always 0 here, so the maximum equals the unclaimed amount. When that is
             // 0, both axes are plotted against a zero maximum.
             chart.MaxValue = uncl_text + cl_text;
@@ -337,13 +337,13 @@ namespace RallaBex.Droid.Activities
                 // 1800 and 70dp = 210 px, this gives (1350 − 420 − 100) / 5 = 166 px.
                 int hh = (int)((height * 0.75 - TypedValue.ApplyDimension(Android.Util.ComplexUnitType.Dip, 70, displayMetrics) * 2.0 - 100) / 5.0);
 
-                addr_address_fbox.SetTextSize(ComplexUnitType.Px, (float)height_px);
+                addr_address_fbox.SetTextSize(ComplexUnitType.Px, height_px);
 
                 var btnLayoutParams = new Android.Widget.LinearLayout.LayoutParams(events_btn.LayoutParameters);
                 btnLayoutParams.Height = hh;
                 btnLayoutParams.SetMargins(0, 1, 0, 0);
 
-                events_btn.SetTextSize(ComplexUnitType.Px, (float)height_px);
+                events_btn.SetTextSize(ComplexUnitType.Px, height_px);
                 btnLayoutParams = new Android.Widget.LinearLayout.LayoutParams(events_btn.LayoutParameters);
                 btnLayoutParams.Height = hh;
                 btnLayoutParams.SetMargins(0, 1, 0, 0);
@@ -351,7 +351,7 @@ namespace RallaBex.Droid.Activities
                 events_btn.SetPadding(2, 2, 2, 2);
                 events_btn.SetY(events_btn.GetY() - 5);
 
-                aml_btn.SetTextSize(ComplexUnitType.Px, (float)height_px);
+                aml_btn.SetTextSize(ComplexUnitType.Px, height_px);
                 btnLayoutParams = new Android.Widget.LinearLayout.LayoutParams(aml_btn.LayoutParameters);
                 btnLayoutParams.Height = hh;
                 btnLayoutParams.SetMargins(0, 1, 0, 0);
@@ -362,7 +362,7 @@ namespace RallaBex.Droid.Activities
                 aml_btn.SetY(addr_address_label_fbox.GetY() + addr_address_label_fbox.Height +
                             15);
 
-                step2_btn.SetTextSize(ComplexUnitType.Px, (float)height_px);
+                step2_btn.SetTextSize(ComplexUnitType.Px, height_px);
                 btnLayoutParams = new Android.Widget.LinearLayout.LayoutParams(step2_btn.LayoutParameters);
                 btnLayoutParams.Height = hh;
                 btnLayoutParams.SetMargins(0, 1, 0, 0);

@@ -40,7 +40,7 @@ namespace RallaBex.Droid.Fragments {
 			.SetNegativeButton(Resource.String.cancelbutton, cancel_clicked)
 			.SetCancelable(false);
 			AlertDialog diag = dbuilder.Create();
-			((Dialog)diag).SetOnShowListener(new PinListener(diag));
+			diag.SetOnShowListener(new PinListener(diag));
 			return diag;
 		}
 		public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) {

@@ -120,7 +120,7 @@ namespace RallaBex.Helpers
             string q = "0";
             if (json != null && json.Count > 0 && json["status"] == "0")
             {
-                q = ((System.Object)json["kyc"]).ToString().Trim('"');
+                q = json["kyc"].ToString().Trim('"');
             }
             return q;
         }
@@ -381,7 +381,7 @@ namespace RallaBex.Helpers
             string q = "0";
             if (json != null && json.Count > 0)
             {
-                q = ((System.Object)json["count"]).ToString().Trim('"');
+                q = json["count"].ToString().Trim('"');
             }
             return q;
         }
