@@ -29,8 +29,7 @@ namespace RallaBex.Droid
 
         public static ClaimRequestsFragment NewInstance()
         {
-            var frag = new ClaimRequestsFragment { Arguments = new Bundle() };
-            return frag;
+            return new ClaimRequestsFragment { Arguments = new Bundle() };
         }
 
         public override void OnCreate(Bundle savedInstanceState)
@@ -41,12 +40,11 @@ namespace RallaBex.Droid
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             ISharedPreferences prefs = PreferenceManager.GetDefaultSharedPreferences(Android.App.Application.Context);
-            string token = prefs.GetString("user_token", "");
+            tok = prefs.GetString("user_token", "");
             BouncyCastleHashing bc = new BouncyCastleHashing();
             // The token is kept encrypted in preferences and decrypted before it is sent to the
             // web service.
-            token = bc.Decrypt(token, BouncyCastleHashing.salt_and_pepper);
-            tok = token;
+            tok = bc.Decrypt(tok, BouncyCastleHashing.salt_and_pepper);
 
             view = inflater.Inflate(Resource.Layout.ClaimRequests, container, false);
             list = view.FindViewById<ListView>(Resource.Id.list);

@@ -163,9 +163,7 @@ namespace RallaBex.Droid
         /// </summary>
         async void Bworker_GetOffChain(object sender, DoWorkEventArgs e)
         {
-            var gettran = await WebApi.TalnetraGetTransactions(tok, "talnetra", "", "", "");
-
-            var res = gettran;
+            var res = await WebApi.TalnetraGetTransactions(tok, "talnetra", "", "", "");
 
             if (res != null && res.Count > 0)
             {
@@ -321,9 +319,7 @@ namespace RallaBex.Droid
                 wally = "0x" + wally;
             }
 
-            var gettran = await FetchTransactions(wally);
-
-            var res = gettran;
+            var res = await FetchTransactions(wally);
             if (res != null && res.Count > 0)
             {
                 // Here success is "1", unlike the off-chain endpoint where success is "0".

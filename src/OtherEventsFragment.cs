@@ -37,8 +37,7 @@ namespace RallaBex.Droid
 
         public static OtherEventsFragment NewInstance()
         {
-            var frag1 = new OtherEventsFragment { Arguments = new Bundle() };
-            return frag1;
+            return new OtherEventsFragment { Arguments = new Bundle() };
         }
         public override void OnCreate(Bundle savedInstanceState)
         {
@@ -114,8 +113,7 @@ namespace RallaBex.Droid
         /// </summary>
         private async void Bworker_GetEvents(object sender, DoWorkEventArgs e)
         {
-            var results_j = await RallaBex.Helpers.WebApi.TalnetraGetNotifications(tok);
-            var results = results_j;
+            var results = await RallaBex.Helpers.WebApi.TalnetraGetNotifications(tok);
 
             if ((results != null) && (results.Count > 0))
             {

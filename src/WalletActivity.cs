@@ -540,8 +540,7 @@ namespace RallaBex.Droid
 
                 try
                 {
-                    string wsx = await WebApi.ChainGetBalance(addr);
-                    total_transactable = wsx;
+                    total_transactable = await WebApi.ChainGetBalance(addr);
                 }
                 catch (Exception ex)
                 {

@@ -51,8 +51,7 @@ namespace RallaBex.Droid
                     if (char.IsPunctuation(c) || char.IsSymbol(c)) hasSymbol = true;
                 }
             }
-            bool ret = hasMinLen && hasUpperChar && hasLowerChar && hasDigit && hasSymbol;
-            return ret;
+            return hasMinLen && hasUpperChar && hasLowerChar && hasDigit && hasSymbol;
         }
 
 		protected override void OnCreate (Bundle savedInstanceState)

@@ -138,8 +138,7 @@ namespace RallaBex.Droid.Activities
 
             // The balance request needs a non-empty response. Otherwise the method returns before
             // any chart is drawn.
-            var results_j = await WebApi.GetBalanceBO(tok);
-            var results = results_j;
+            var results = await WebApi.GetBalanceBO(tok);
             float uncl_text = 0;
             float cl_text = 0;
             float e = 0;
@@ -291,8 +290,7 @@ namespace RallaBex.Droid.Activities
 
                 // The notification count is fetched after the chart is shown. A count other than
                 // "0" turns the events button red and appends the count.
-                string notman = await WebApi.TalnetraGetNotificationCount(tok);
-                string noti_man = notman;
+                string noti_man = await WebApi.TalnetraGetNotificationCount(tok);
                 var but_2_change = FindViewById<Button>(Resource.Id.events_btn);
                 string btn_txt = "Events & Notifications";
                 if (noti_man != "0")

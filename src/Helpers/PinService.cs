@@ -157,11 +157,10 @@ namespace RallaBex.Droid.Helpers {
 			ISharedPreferences prefss = Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(Android.App.Application.Context);
 			string tok = prefss.GetString("user_token", "");
 			BouncyCastleHashing hash = new BouncyCastleHashing();
-			string pepp = BouncyCastleHashing.salt_and_pepper;
 			if(tok != "") tok = hash.Decrypt(tok, BouncyCastleHashing.salt_and_pepper); //used for decryption
 			string my_pin = prefss.GetString("user_pin", "");
 			if(my_pin != "") { //pin exists
-				if(hash.ValidatePassword_Single(e.GetPasscodeAsString(), my_pin, pepp, 1000, 128)) { //pin is correct
+				if(hash.ValidatePassword_Single(e.GetPasscodeAsString(), my_pin, BouncyCastleHashing.salt_and_pepper, 1000, 128)) { //pin is correct
 					prevpin = e.GetPasscodeAsString();
 					prefss.Edit().PutInt("pin_tries", 0).Apply();
 					startWalletActivity(cur_caller);

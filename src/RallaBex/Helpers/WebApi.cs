@@ -247,7 +247,6 @@ namespace RallaBex.Helpers
             BigInteger ret = 0;
             try
             {
-                Web3 w3 = new Web3(localnode);
                 Function tf = talnetra.GetFunction("transfer");
                 var ret_gas = tf.EstimateGasAsync(fromAddress, null, null, to, value);
                 if (justgas)
@@ -291,9 +290,7 @@ namespace RallaBex.Helpers
                 // the claim is estimated from the coinbase: fetch it from the node when none was configured.
                 if (coinbase.Length < 40)
                 {
-                    Nethereum.RPC.Eth.IEthCoinBase coinb = w3.Eth.CoinBase;
-                    String cbb = await coinb.SendRequestAsync();
-                    coinbase = cbb;
+                    coinbase = await w3.Eth.CoinBase.SendRequestAsync();
                 }
                 Function tf = talnetra.GetFunction("func2");
                 var ret_gas = tf.EstimateGasAsync(coinbase, null, null, toAddress, value);
