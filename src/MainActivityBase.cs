@@ -119,12 +119,11 @@ namespace RallaBex.Droid
             }
         }
         /// <summary>
-        /// -2 is POSITION_NONE, which makes the pager drop and recreate every fragment when the
-        /// data set changes.
+        /// PositionNone makes the pager drop and recreate every fragment when the data set changes.
         /// </summary>
         public override int GetItemPosition(Java.Lang.Object frag)
         {
-            return -2;
+            return PositionNone;
         }
     }
 

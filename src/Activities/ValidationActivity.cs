@@ -54,7 +54,7 @@ namespace RallaBex.Droid.Activities
         {
             // The reflection check guards CheckSelfPermission on builds where the method is
             // missing, as well as checking the API level.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 23 && this.GetType().GetMethod("CheckSelfPermission") != null)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M && this.GetType().GetMethod("CheckSelfPermission") != null)
             { //api23+
 
                 if (CheckSelfPermission(Manifest.Permission.ReadPhoneState) != Permission.Granted)

@@ -102,15 +102,16 @@ namespace Android.Support.V4.App {
 
 namespace Android.Support.V4.View {
 	public abstract class PagerAdapter : Java.Lang.Object {
+		public const int PositionUnchanged = -1, PositionNone = -2;
+
 		public abstract int Count { get; }
 
 		public virtual Java.Lang.ICharSequence GetPageTitleFormatted(int position) {
 			return null;
 		}
 
-		// -1 is POSITION_UNCHANGED.
 		public virtual int GetItemPosition(Java.Lang.Object @object) {
-			return -1;
+			return PositionUnchanged;
 		}
 
 		public abstract Java.Lang.Object InstantiateItem(ViewGroup container, int position);
