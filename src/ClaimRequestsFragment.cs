@@ -54,13 +54,13 @@ namespace RallaBex.Droid
                 // available; only longer ones open the explorer.
                 if (txs[e.Position] != null && txs[e.Position].Length >= 40)
                 {
-                    var url = new Xamarin.Forms.Command(() =>
+                    var command = new Xamarin.Forms.Command(() =>
                     {
                         // The stored hash has no prefix, so "0x" is added before it goes into the
                         // explorer link.
                         Plugin.Share.CrossShare.Current.OpenBrowser(WebApi.etherscan + "0x" + txs[e.Position], null);
                     });
-                    url.Execute(null);
+                    command.Execute(null);
                 }
                 else
                 {

@@ -135,7 +135,7 @@ namespace RallaBex.Droid
         ProgressBar progress;
         ListView list;
         View view;
-        BackgroundWorker bworker_claimed;
+        BackgroundWorker bworker_offchain;
         string tok;
         public static OffChainFragment NewInstance() =>
             new OffChainFragment { Arguments = new Bundle() };
@@ -255,10 +255,10 @@ namespace RallaBex.Droid
 
 
 
-            bworker_claimed = new BackgroundWorker();
-            bworker_claimed.DoWork += Bworker_GetOffChain;
-            bworker_claimed.RunWorkerCompleted += Bworker_GetOffChainCompleted;
-            bworker_claimed.RunWorkerAsync();
+            bworker_offchain = new BackgroundWorker();
+            bworker_offchain.DoWork += Bworker_GetOffChain;
+            bworker_offchain.RunWorkerCompleted += Bworker_GetOffChainCompleted;
+            bworker_offchain.RunWorkerAsync();
         }
 
     }
@@ -275,7 +275,7 @@ namespace RallaBex.Droid
         /// indexes straight into it.
         /// </summary>
         List<String> txs;
-        BackgroundWorker bworker_claimed;
+        BackgroundWorker bworker_onchain;
         string tok;
         View view;
         public static OnChainFragment NewInstance() =>
@@ -391,10 +391,10 @@ namespace RallaBex.Droid
         {
             progress = view.FindViewById<ProgressBar>(Resource.Id.progressbar);
 
-            bworker_claimed = new BackgroundWorker();
-            bworker_claimed.DoWork += Bworker_GetOnChain;
-            bworker_claimed.RunWorkerCompleted += Bworker_GetOnChainCompleted;
-            bworker_claimed.RunWorkerAsync();
+            bworker_onchain = new BackgroundWorker();
+            bworker_onchain.DoWork += Bworker_GetOnChain;
+            bworker_onchain.RunWorkerCompleted += Bworker_GetOnChainCompleted;
+            bworker_onchain.RunWorkerAsync();
         }
     }
 

@@ -61,8 +61,8 @@ namespace RallaBex.Droid
             list.ItemClick += (sender, e) =>
             {
                 var item = notis[e.Position];
-                //!pos_code!// 0     1       2                3     4        5          6          7       8       9        10
-                //!pos_code!// date, date_s, others/other_info, type, sender, sender_l, sender_f, amount, xamount, method, memo 
+                // 0     1       2                3     4        5          6          7       8       9        10
+                // date, date_s, others/other_info, type, sender, sender_l, sender_f, amount, xamount, method, memo 
                 string oth = item[2].ToString().Trim('"');
                 // The server sends the literal "false" when there is no other_info text. Treating
                 // it as empty makes the row a payment rather than a notice.
@@ -117,8 +117,8 @@ namespace RallaBex.Droid
 
             if ((results != null) && (results.Count > 0))
             {
-                //!pos_code!// 0     1       2                3     4        5          6          7       8       9        10
-                //!pos_code!// date, date_s, others/other_info, type, sender, sender_l, sender_f, amount, xamount, method, memo 
+                // 0     1       2                3     4        5          6          7       8       9        10
+                // date, date_s, others/other_info, type, sender, sender_l, sender_f, amount, xamount, method, memo 
                 string retres = results["status"].ToString().Trim('"');
                 switch (retres)
                 {

@@ -159,14 +159,14 @@ namespace RallaBex.Droid
 
                 // 70dp converted to pixels for the current density, used below as the size of each
                 // app bar.
-                float screenWidthForChart = TypedValue.ApplyDimension(ComplexUnitType.Dip, 70, metrics);
+                float appBarHeight = TypedValue.ApplyDimension(ComplexUnitType.Dip, 70, metrics);
 
-                System.Console.Out.WriteLine(screenWidthForChart.ToString() + "px for app bar");
+                System.Console.Out.WriteLine(appBarHeight.ToString() + "px for app bar");
 
                 // Button height is a fifth of what is left of 75% of the usable height after two
                 // 70dp bars and 100px. Example: 1800px usable height and 210px per bar at density
                 // 3 give (1350 - 420 - 100) / 5 = 166px.
-                int screenWidthForEachButton = (int)((((double)measuredHeight * (0.75)) - (screenWidthForChart * 2) - 100) / 5);
+                int buttonHeight = (int)(((measuredHeight * (0.75)) - (appBarHeight * 2) - 100) / 5);
 
                 
 
@@ -174,7 +174,7 @@ namespace RallaBex.Droid
                 claim_btn.SetTextSize(ComplexUnitType.Px, textHeight);
 
                 LinearLayout.LayoutParams laybtn = new LinearLayout.LayoutParams(claim_btn.LayoutParameters);
-                laybtn.Height = screenWidthForEachButton;
+                laybtn.Height = buttonHeight;
                 laybtn.SetMargins(0, 1, 0, 0);
                 claim_btn.LayoutParameters = laybtn;
                 claim_btn.SetPadding(2, 2, 2, 2);
@@ -184,7 +184,7 @@ namespace RallaBex.Droid
 
                 quickpay_btn.SetTextSize(ComplexUnitType.Px, textHeight);
                 laybtn = new LinearLayout.LayoutParams(quickpay_btn.LayoutParameters);
-                laybtn.Height = screenWidthForEachButton;
+                laybtn.Height = buttonHeight;
                 laybtn.SetMargins(0, 1, 0, 0);
                 quickpay_btn.LayoutParameters = laybtn;
                 quickpay_btn.SetPadding(2, 2, 2, 2);
@@ -192,7 +192,7 @@ namespace RallaBex.Droid
 
                 reqpay_btn.SetTextSize(ComplexUnitType.Px, textHeight);
                 laybtn = new LinearLayout.LayoutParams(reqpay_btn.LayoutParameters);
-                laybtn.Height = screenWidthForEachButton;
+                laybtn.Height = buttonHeight;
                 laybtn.SetMargins(0, 1, 0, 0);
                 reqpay_btn.LayoutParameters = laybtn;
                 reqpay_btn.SetPadding(2, 2, 2, 2);
@@ -200,7 +200,7 @@ namespace RallaBex.Droid
 
                 transfer_btn.SetTextSize(ComplexUnitType.Px, textHeight);
                 laybtn = new LinearLayout.LayoutParams(transfer_btn.LayoutParameters);
-                laybtn.Height = screenWidthForEachButton;
+                laybtn.Height = buttonHeight;
                 laybtn.SetMargins(0, 1, 0, 0);
                 transfer_btn.LayoutParameters = laybtn;
                 transfer_btn.SetPadding(2, 2, 2, 2);
@@ -208,7 +208,7 @@ namespace RallaBex.Droid
 
                 transact_btn.SetTextSize(ComplexUnitType.Px, textHeight);
                 laybtn = new LinearLayout.LayoutParams(transact_btn.LayoutParameters);
-                laybtn.Height = screenWidthForEachButton;
+                laybtn.Height = buttonHeight;
                 laybtn.SetMargins(0, 1, 0, 0);
                 transact_btn.LayoutParameters = laybtn;
                 transact_btn.SetPadding(2, 2, 2, 2);
@@ -536,11 +536,11 @@ namespace RallaBex.Droid
 
                 cl_text = (float)double.Parse(total_claimed, us_culture);
 
-                string total_transactable = "0";
+                string total_eth = "0";
 
                 try
                 {
-                    total_transactable = await WebApi.ChainGetBalance(addr);
+                    total_eth = await WebApi.ChainGetBalance(addr);
                 }
                 catch (Exception ex)
                 {
@@ -550,7 +550,7 @@ namespace RallaBex.Droid
                     return;
                 }
 
-                eth_text = (float)double.Parse(total_transactable, us_culture);
+                eth_text = (float)double.Parse(total_eth, us_culture);
             }
 
             entries = new[]

@@ -141,7 +141,7 @@ namespace RallaBex.Droid.Activities
             var results = await WebApi.GetBalanceBO(tok);
             float uncl_text = 0;
             float cl_text = 0;
-            float e = 0;
+            float eth_text = 0;
             if ((results != null) && (results.Count > 0))
             {
                 string retres = results["status"].ToString().Trim('"');
@@ -199,11 +199,11 @@ namespace RallaBex.Droid.Activities
                     try { ToastMaker.Make(ee.Message).Show(); return; } catch (Exception lee) { };
                 }
 
-                e = (float)(double.Parse(total_eth, us_culture));
+                eth_text = (float)(double.Parse(total_eth, us_culture));
 
                 // Any positive ether balance marks step 2 as done. Combined with status "7", it
                 // clears needs_validation and replaces the task with WalletActivity.
-                if (e > 0)
+                if (eth_text > 0)
                 {
                     RunOnUiThread(() => {
                         step2_btn.Text = "✔ Sent ETH to Wallet";
@@ -262,10 +262,10 @@ namespace RallaBex.Droid.Activities
                     Color = SKColor.Parse("#ff82b541"),
                     TextColor = SKColor.Parse("#000000")
                 },
-                new Entry(e)
+                new Entry(eth_text)
                 {
                     Label = "Ether",
-                    ValueLabel = e.ToString("0." + new String('#', 339)) + " ETH",
+                    ValueLabel = eth_text.ToString("0." + new String('#', 339)) + " ETH",
                     Color = SKColor.Parse("#0055ff"),
                     TextColor = SKColor.Parse("#000000")
                 },
@@ -291,14 +291,14 @@ namespace RallaBex.Droid.Activities
                 // The notification count is fetched after the chart is shown. A count other than
                 // "0" turns the events button red and appends the count.
                 string noti_man = await WebApi.TalnetraGetNotificationCount(tok);
-                var but_2_change = FindViewById<Button>(Resource.Id.events_btn);
+                var events_btn = FindViewById<Button>(Resource.Id.events_btn);
                 string btn_txt = "Events & Notifications";
                 if (noti_man != "0")
                 {
-                    but_2_change.SetTextColor(Color.Red);
+                    events_btn.SetTextColor(Color.Red);
                     btn_txt = btn_txt + " (" + noti_man + ")";
                 }
-                but_2_change.Text = btn_txt;
+                events_btn.Text = btn_txt;
             });
         }
 
@@ -333,17 +333,17 @@ namespace RallaBex.Droid.Activities
                 Console.Out.WriteLine(TypedValue.ApplyDimension(Android.Util.ComplexUnitType.Dip, 70, displayMetrics).ToString() + "px for app bar");
                 // Each button height is (0.75·height − 2·70dp − 100) / 5. For example, with height
                 // 1800 and 70dp = 210 px, this gives (1350 − 420 − 100) / 5 = 166 px.
-                int hh = (int)((height * 0.75 - TypedValue.ApplyDimension(Android.Util.ComplexUnitType.Dip, 70, displayMetrics) * 2.0 - 100) / 5.0);
+                int btn_height = (int)((height * 0.75 - TypedValue.ApplyDimension(Android.Util.ComplexUnitType.Dip, 70, displayMetrics) * 2.0 - 100) / 5.0);
 
                 addr_address_fbox.SetTextSize(ComplexUnitType.Px, height_px);
 
                 var btnLayoutParams = new Android.Widget.LinearLayout.LayoutParams(events_btn.LayoutParameters);
-                btnLayoutParams.Height = hh;
+                btnLayoutParams.Height = btn_height;
                 btnLayoutParams.SetMargins(0, 1, 0, 0);
 
                 events_btn.SetTextSize(ComplexUnitType.Px, height_px);
                 btnLayoutParams = new Android.Widget.LinearLayout.LayoutParams(events_btn.LayoutParameters);
-                btnLayoutParams.Height = hh;
+                btnLayoutParams.Height = btn_height;
                 btnLayoutParams.SetMargins(0, 1, 0, 0);
                 events_btn.LayoutParameters = btnLayoutParams;
                 events_btn.SetPadding(2, 2, 2, 2);
@@ -351,7 +351,7 @@ namespace RallaBex.Droid.Activities
 
                 aml_btn.SetTextSize(ComplexUnitType.Px, height_px);
                 btnLayoutParams = new Android.Widget.LinearLayout.LayoutParams(aml_btn.LayoutParameters);
-                btnLayoutParams.Height = hh;
+                btnLayoutParams.Height = btn_height;
                 btnLayoutParams.SetMargins(0, 1, 0, 0);
                 aml_btn.LayoutParameters = btnLayoutParams;
                 aml_btn.SetPadding(2, 2, 2, 2);
@@ -362,7 +362,7 @@ namespace RallaBex.Droid.Activities
 
                 step2_btn.SetTextSize(ComplexUnitType.Px, height_px);
                 btnLayoutParams = new Android.Widget.LinearLayout.LayoutParams(step2_btn.LayoutParameters);
-                btnLayoutParams.Height = hh;
+                btnLayoutParams.Height = btn_height;
                 btnLayoutParams.SetMargins(0, 1, 0, 0);
                 step2_btn.LayoutParameters = btnLayoutParams;
                 step2_btn.SetPadding(2, 2, 2, 2);
@@ -513,16 +513,16 @@ namespace RallaBex.Droid.Activities
         private void ShowOverlay(string txt, bool fin = false)
         {
             View overlay = OverlayMaker.Make(this.ApplicationContext);
-            Button fBT1 = (Button)FindViewById(Resource.Id.aml_btn);
-            Button fBT2 = (Button)FindViewById(Resource.Id.step2_btn);
-            fBT1.Visibility = ViewStates.Invisible;
-            fBT2.Visibility = ViewStates.Invisible;
+            Button aml_btn = (Button)FindViewById(Resource.Id.aml_btn);
+            Button step2_btn = (Button)FindViewById(Resource.Id.step2_btn);
+            aml_btn.Visibility = ViewStates.Invisible;
+            step2_btn.Visibility = ViewStates.Invisible;
             OverlayMaker.SetButtonTitles(overlay, "OK", "");
             OverlayMaker.SetText(overlay, txt);
             OverlayMaker.AddHandler(overlay, delegate
             {
-                fBT1.Visibility = ViewStates.Visible;
-                fBT2.Visibility = ViewStates.Visible;
+                aml_btn.Visibility = ViewStates.Visible;
+                step2_btn.Visibility = ViewStates.Visible;
                 if (fin)
                 {
                     Finish();

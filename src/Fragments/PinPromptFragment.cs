@@ -100,19 +100,19 @@ namespace RallaBex.Droid.Fragments {
 			}
 		}
 		void startMainActivity() {
-			Intent intentMyBrowser = new Intent(Android.App.Application.Context, typeof(MainActivity));
-			intentMyBrowser.AddFlags(ActivityFlags.NewTask);
-			intentMyBrowser.AddFlags(ActivityFlags.ClearTop);
-			intentMyBrowser.AddFlags(ActivityFlags.SingleTop);
-			Android.App.Application.Context.StartActivity(intentMyBrowser);
+			Intent intent = new Intent(Android.App.Application.Context, typeof(MainActivity));
+			intent.AddFlags(ActivityFlags.NewTask);
+			intent.AddFlags(ActivityFlags.ClearTop);
+			intent.AddFlags(ActivityFlags.SingleTop);
+			Android.App.Application.Context.StartActivity(intent);
 		}
 		void startWalletActivity() {
-			Intent intentMyBrowser = new Intent(Android.App.Application.Context, typeof(WalletActivity));
-			intentMyBrowser.AddFlags(ActivityFlags.NewTask);
-			intentMyBrowser.AddFlags(ActivityFlags.ClearTask);
-			intentMyBrowser.AddFlags(ActivityFlags.ClearTop);
-			intentMyBrowser.AddFlags(ActivityFlags.SingleTop);
-			Android.App.Application.Context.StartActivity(intentMyBrowser);
+			Intent intent = new Intent(Android.App.Application.Context, typeof(WalletActivity));
+			intent.AddFlags(ActivityFlags.NewTask);
+			intent.AddFlags(ActivityFlags.ClearTask);
+			intent.AddFlags(ActivityFlags.ClearTop);
+			intent.AddFlags(ActivityFlags.SingleTop);
+			Android.App.Application.Context.StartActivity(intent);
 		}
 		private void cancel_clicked(object sender, DialogClickEventArgs e) {
 			ToastMaker.Make("PIN canceled!").Show();

@@ -76,48 +76,48 @@ namespace RallaBex.Droid.Helpers {
 				} else { ShowOverlay("Failed to setup new device! Please retry."); return; }
 				string needs_validation = prefss.GetString("needs_validation", "no");
 				if(needs_validation == "yes") {
-					Intent intentMyBrowser = new Intent(Android.App.Application.Context, typeof(ValidationActivity));
-					intentMyBrowser.AddFlags(ActivityFlags.NewTask);
-					intentMyBrowser.AddFlags(ActivityFlags.SingleTop);
-					intentMyBrowser.AddFlags(ActivityFlags.ClearTask);
-					intentMyBrowser.AddFlags(ActivityFlags.ClearTop);
-					Android.App.Application.Context.StartActivity(intentMyBrowser);
+					Intent intent = new Intent(Android.App.Application.Context, typeof(ValidationActivity));
+					intent.AddFlags(ActivityFlags.NewTask);
+					intent.AddFlags(ActivityFlags.SingleTop);
+					intent.AddFlags(ActivityFlags.ClearTask);
+					intent.AddFlags(ActivityFlags.ClearTop);
+					Android.App.Application.Context.StartActivity(intent);
 					caller.Finish();
 				} else {
-					Intent intentMyBrowser = new Intent(Android.App.Application.Context, typeof(WalletActivity));
-					intentMyBrowser.AddFlags(ActivityFlags.NewTask);
-					intentMyBrowser.AddFlags(ActivityFlags.SingleTop);
-					intentMyBrowser.AddFlags(ActivityFlags.ClearTask);
-					intentMyBrowser.AddFlags(ActivityFlags.ClearTop);
-					Android.App.Application.Context.StartActivity(intentMyBrowser);
+					Intent intent = new Intent(Android.App.Application.Context, typeof(WalletActivity));
+					intent.AddFlags(ActivityFlags.NewTask);
+					intent.AddFlags(ActivityFlags.SingleTop);
+					intent.AddFlags(ActivityFlags.ClearTask);
+					intent.AddFlags(ActivityFlags.ClearTop);
+					Android.App.Application.Context.StartActivity(intent);
 					caller.Finish();
 				}
 			} else {
 				string wallet_address = prefss.GetString("wallet_address", "");
-				Intent intentMyBrowser;
+				Intent intent;
 				if(wallet_address == "" || wallet_address == null) {
-					intentMyBrowser = new Intent(Android.App.Application.Context, typeof(WalletSetupActivity));
+					intent = new Intent(Android.App.Application.Context, typeof(WalletSetupActivity));
 				} else {
 					string needs_validation = prefss.GetString("needs_validation", "no");
 					if(needs_validation == "yes") {
-						intentMyBrowser = new Intent(Android.App.Application.Context, typeof(ValidationActivity));
-					} else intentMyBrowser = new Intent(Android.App.Application.Context, typeof(WalletActivity));
+						intent = new Intent(Android.App.Application.Context, typeof(ValidationActivity));
+					} else intent = new Intent(Android.App.Application.Context, typeof(WalletActivity));
 				}
-				intentMyBrowser.AddFlags(ActivityFlags.NewTask);
-				intentMyBrowser.AddFlags(ActivityFlags.SingleTop);
-				intentMyBrowser.AddFlags(ActivityFlags.ClearTask);
-				intentMyBrowser.AddFlags(ActivityFlags.ClearTop);
-				Android.App.Application.Context.StartActivity(intentMyBrowser);
+				intent.AddFlags(ActivityFlags.NewTask);
+				intent.AddFlags(ActivityFlags.SingleTop);
+				intent.AddFlags(ActivityFlags.ClearTask);
+				intent.AddFlags(ActivityFlags.ClearTop);
+				Android.App.Application.Context.StartActivity(intent);
 				caller.Finish();
 			}
 		}
 		private static void startMainActivity(Activity caller) {
-			Intent intentMyBrowser = new Intent(Android.App.Application.Context, typeof(MainActivity));
-			intentMyBrowser.AddFlags(ActivityFlags.NewTask);
-			intentMyBrowser.AddFlags(ActivityFlags.SingleTop);
-			intentMyBrowser.AddFlags(ActivityFlags.ClearTask);
-			intentMyBrowser.AddFlags(ActivityFlags.ClearTop);
-			Android.App.Application.Context.StartActivity(intentMyBrowser);
+			Intent intent = new Intent(Android.App.Application.Context, typeof(MainActivity));
+			intent.AddFlags(ActivityFlags.NewTask);
+			intent.AddFlags(ActivityFlags.SingleTop);
+			intent.AddFlags(ActivityFlags.ClearTask);
+			intent.AddFlags(ActivityFlags.ClearTop);
+			Android.App.Application.Context.StartActivity(intent);
 			caller.Finish();
 		}
 		public static async Task<int> CheckUserStatus(string tok) {
@@ -290,14 +290,14 @@ namespace RallaBex.Droid.Helpers {
 		public static Android.Support.Design.Widget.Snackbar MakeSnack(string txt) {
 			Android.Support.Design.Widget.Snackbar snackbar = Android.Support.Design.Widget.Snackbar.Make(Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window.PeekDecorView(), txt, Android.Support.Design.Widget.Snackbar.LengthIndefinite);
 			snackbar.SetAction("OK", v => { });
-			var rootView = new LinearLayout.LayoutParams(snackbar.View.LayoutParameters);
-			rootView.Gravity = GravityFlags.Center;
-			rootView.Height = 525;
-			snackbar.View.LayoutParameters = rootView;
+			var snack_params = new LinearLayout.LayoutParams(snackbar.View.LayoutParameters);
+			snack_params.Gravity = GravityFlags.Center;
+			snack_params.Height = 525;
+			snackbar.View.LayoutParameters = snack_params;
 			TextView textView = (TextView)snackbar.View.FindViewById(Resource.Id.snackbar_text);
-			var rootView2 = textView.LayoutParameters;
-			rootView2.Height = 525;
-			textView.LayoutParameters = rootView2;
+			var text_params = textView.LayoutParameters;
+			text_params.Height = 525;
+			textView.LayoutParameters = text_params;
 			textView.SetMaxLines(10);
 			textView.TextSize = 18;
 			return snackbar;
