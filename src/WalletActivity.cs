@@ -67,7 +67,7 @@ namespace RallaBex.Droid
         {
             // Runtime permissions exist only from API 23 (M); older devices get them at install
             // time.
-            if (Android.OS.Build.VersionCodes.M > Android.OS.Build.VERSION.SdkInt)
+            if (Android.OS.BuildVersionCodes.M > Android.OS.Build.VERSION.SdkInt)
             {
                 return;
             }

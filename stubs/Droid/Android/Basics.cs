@@ -67,10 +67,6 @@ namespace Android.OS {
 		public static class VERSION {
 			public static BuildVersionCodes SdkInt => (BuildVersionCodes)int.Parse(Android.App.Host.BuildValue("SdkInt"));
 		}
-
-		public static class VersionCodes {
-			public const BuildVersionCodes M = BuildVersionCodes.M;
-		}
 	}
 }
 
