@@ -17,7 +17,6 @@ using Java.Lang;
 using Android.Preferences;
 using System.Json;
 using ZXing.Common;
-using Android.Widget;
 using ZXing;
 using Microcharts.Droid;
 using System.Numerics;
@@ -25,7 +24,6 @@ using Plugin.Share;
 using Plugin.CurrentActivity;
 using RallaBex.Droid.Activities;
 using ZXing.Mobile;
-using RallaBex.Helpers;
 
 namespace RallaBex.Droid.Helpers {
 	public class PinService {

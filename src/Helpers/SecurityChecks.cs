@@ -18,7 +18,6 @@ using System.Net.Http;
 using Nethereum.Signer;
 using Android.Runtime;
 using Java.Lang;
-using Android.OS;
 using Android.Support.V4.App;
 using Android.Content;
 using Android.Telephony;
