@@ -315,13 +315,13 @@ namespace RallaBex.Helpers
         {
             BigInteger claim_est = await TalnetraEstimateClaimWEI(toAddress, value, justgas);
             // next, the transaction to the coinbase to pay the gas (its value is in wei, its estimate in the unit of claim_est)...
-            BigInteger egr = await ChainEstimateTransactionWEI(toAddress, coinbase, justgas ? claim_est * gas_price : claim_est, justgas);
-            BigInteger egr_tot = claim_est + egr;
+            BigInteger payment_est = await ChainEstimateTransactionWEI(toAddress, coinbase, justgas ? claim_est * gas_price : claim_est, justgas);
+            BigInteger total_est = claim_est + payment_est;
             if (justgas)
             {
-                return egr_tot.ToString();
+                return total_est.ToString();
             }
-            return Web3.Convert.FromWei(egr_tot, UnitConversion.EthUnit.Ether).ToString().Replace(',', '.');
+            return Web3.Convert.FromWei(total_est, UnitConversion.EthUnit.Ether).ToString().Replace(',', '.');
         }
 
 
