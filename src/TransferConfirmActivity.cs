@@ -189,16 +189,17 @@ namespace RallaBex.Droid
                     }
 
 					var tran_id = "";
+					var status = "";
 					if (resp_trans != null && resp_trans.Count > 0) {
-						// A transaction id is taken only from a status "0" reply. An empty id
-						// stops a chain transfer before any funds move.
-						var status = resp_trans ["status"].ToString().Trim('"');
+						// A transaction id is taken only from a status "0" reply. An empty reply, or
+						// an empty id of a chain transfer, stops the flow before any funds move.
+						status = resp_trans ["status"].ToString().Trim('"');
 						if (status != null && status == "0") {
 							tran_id = resp_trans ["tran_id"].ToString().Trim('"');
 						}
 					}
 
-					if (tran_id == "" && ((MainApplication)(this.Application)).transfer_type != "talnetra") {
+					if (tran_id == "" && (status == "" || ((MainApplication)(this.Application)).transfer_type != "talnetra")) {
 						UpdateLoadingOverlay (loading_view, "Unexpected error while processing your request. Please check your internet connection and retry.");
 						return;
 					}
@@ -206,9 +207,8 @@ namespace RallaBex.Droid
 					if (((MainApplication)(this.Application)).transfer_type == "talnetra") {
 						// For talnetra transfers the save reply is already the final result, with
 						// its status telling success, a wrong recipient or too little balance.
-						var stat = resp_trans ["status"].ToString().Trim('"');
-						if (stat != null) {
-							switch (stat) {
+						if (status != null) {
+							switch (status) {
 							case "0": // ok
 								UpdateLoadingOverlay(loading_view, "Your transfer went through successfuly! Click OK to go back to your dashboard.", true);
 								return;
